@@ -1,0 +1,4 @@
+namespace Daldemex.TimingUC.Utils{
+    public class NoType{
+    }
+}

@@ -1,0 +1,7 @@
+namespace Time.NETConnector.Dto
+{
+    public enum TriggerType
+    {
+        CLEAR, DSQ, DNF, DNS, REGULAR
+    }
+}

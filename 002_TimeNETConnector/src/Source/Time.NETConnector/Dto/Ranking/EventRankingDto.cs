@@ -1,0 +1,7 @@
+namespace Time.NETConnector.Dto.Ranking
+{
+    public class EventRankingDto : RankingDto
+    {
+        public string EventId { get; set; }
+    }
+}

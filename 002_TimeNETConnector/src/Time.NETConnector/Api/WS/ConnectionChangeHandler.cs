@@ -1,0 +1,4 @@
+namespace Time.NETConnector.Api.WS
+{
+    public delegate void ConnectionChangeHandler();
+}

@@ -1,0 +1,6 @@
+using Time.NETConnector.Api.WS.Args;
+
+namespace Time.NETConnector.Api.WS
+{
+    public delegate void EntityHandler<T>(EntityReceivedArgs<T> args);
+}

@@ -1,0 +1,7 @@
+namespace Time.NETConnector.Dto
+{
+    public enum Cancellation
+    {
+        UNDEFINED, DNF, DNS, DSQ
+    }
+}

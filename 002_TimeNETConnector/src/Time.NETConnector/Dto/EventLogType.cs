@@ -1,0 +1,7 @@
+namespace Time.NETConnector.Dto
+{
+    public enum EventLogType
+    {
+        UNKNOWN, UNHANDLED_TRIGGER, FILTER_TRIGGER_DELAYED, FILTER_TRIGGER_PREMATURE, INVALID_BIB, BLOCKED_TRIGGER
+    }
+}

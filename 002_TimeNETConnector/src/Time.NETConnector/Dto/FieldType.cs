@@ -1,0 +1,7 @@
+namespace Time.NETConnector.Dto
+{
+    public enum FieldType
+    {
+        INTEGER, FLOAT, BOOLEAN, STRING, DATE
+    }
+}

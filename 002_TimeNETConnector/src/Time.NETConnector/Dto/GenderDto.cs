@@ -1,0 +1,7 @@
+namespace Time.NETConnector.Dto
+{
+    public enum GenderDto
+    {
+        MALE, FEMALE, DIVERSE
+    }
+}

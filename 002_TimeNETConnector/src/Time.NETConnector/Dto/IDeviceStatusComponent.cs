@@ -1,0 +1,7 @@
+namespace Time.NETConnector.Dto
+{
+    public interface IDeviceComponent
+    {
+        long LastUpdated { get; set; }
+    }
+}

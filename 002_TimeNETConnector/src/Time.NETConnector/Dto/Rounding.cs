@@ -1,0 +1,7 @@
+namespace Time.NETConnector.Dto
+{
+    public enum Rounding
+    {
+        CUT_OFF, ROUND, ROUND_UP
+    }
+}

@@ -1,0 +1,7 @@
+namespace Time.NETConnector.Dto
+{
+    public enum StartNumberType
+    {
+        SEQUENTIAL, MANUAL, SUGGESTED, MEMO, UNKOWN
+    }
+}

@@ -1,0 +1,10 @@
+namespace Time.NETConnector.Dto
+{
+    public enum TrackSection
+    {
+        START,
+        INTERMEDIATE1, INTERMEDIATE2, INTERMEDIATE3, INTERMEDIATE4,
+        INTERMEDIATE5, INTERMEDIATE6, INTERMEDIATE7, INTERMEDIATE8, INTERMEDIATE9,
+        FINISH
+    }
+}

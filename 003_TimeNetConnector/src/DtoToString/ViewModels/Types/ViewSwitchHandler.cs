@@ -1,0 +1,6 @@
+using TimeNetConnector.ViewModels.Args;
+
+namespace TimeNetConnector.ViewModels
+{
+    public delegate void ViewSwitchHandler(ViewSwitchArgs args);
+}

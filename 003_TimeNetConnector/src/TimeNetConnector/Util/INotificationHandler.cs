@@ -1,0 +1,7 @@
+namespace TimeNetConnector.Util
+{
+    public interface INotificationHandler
+    {
+        void Notify(string message);
+    }
+}

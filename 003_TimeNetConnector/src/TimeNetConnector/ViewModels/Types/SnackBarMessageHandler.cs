@@ -1,0 +1,6 @@
+using TimeNetConnector.ViewModels;
+
+namespace TimeNetConnector.ViewModels
+{
+    public delegate void SnackBarMessageHandler(string message);
+}

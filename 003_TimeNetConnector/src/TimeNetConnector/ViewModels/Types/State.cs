@@ -1,0 +1,10 @@
+namespace TimeNetConnector.ViewModels
+{
+    public enum State
+    {
+        SCHEDULED,
+        FINISHED,
+        ACTIVE,
+        LIVE
+    }
+}
