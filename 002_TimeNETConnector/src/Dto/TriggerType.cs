@@ -5,3 +5,19 @@ namespace Time.NETConnector.Dto
         CLEAR, DSQ, DNF, DNS, REGULAR
     }
 }
+
+namespace Time.NETConnector.Dto
+{
+    public static class TriggerTypeMethods
+    {
+        public static string GetStringRepresentation(TriggerType type)
+        {
+            switch (type)
+            {
+                case TriggerType.CLEAR: return TriggerDto._CLEAR;
+                case TriggerType.DSQ: return TriggerDto._DSQ;
+                default: return type.ToString();
+            }
+        }
+    }
+}

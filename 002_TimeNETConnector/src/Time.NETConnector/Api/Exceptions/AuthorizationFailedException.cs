@@ -1,0 +1,11 @@
+using System;
+
+namespace Time.NETConnector.Api.Exceptions
+{
+    public class AuthorizationFailedException : Exception
+    {
+        public AuthorizationFailedException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Time.NETConnector.Api.Exceptions
+{
+    public class BadCredentialsException : Exception
+    {
+        public BadCredentialsException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Time.NETConnector.Dto
+{
+    public interface IDto
+    {
+    }
+}
