@@ -186,7 +186,7 @@ namespace Time.NETConnector.Logic.GAZ
                 _serialCom.WriteBlocking(line.Clear());
                 if (newAddress == GazAddress.None)
                 {
-                    newAddress = ReplaceNoneAddressedLine();
+                    newAddress = ReplaceNoneAddressedLine() ?? GazAddress.None;
                 }
                 if (_outstandingLines.Count > 0 && newAddress != null)
                 {
@@ -264,7 +264,7 @@ namespace Time.NETConnector.Logic.GAZ
                     _serialCom.WriteBlocking(data);
                     if (line.GetAddress() == GazAddress.None)
                     {
-                        freedAddress = ReplaceNoneAddressedLine();
+                        freedAddress = ReplaceNoneAddressedLine() ?? GazAddress.None;
                     }
                 }
                 // otherwise check if it is not active yet
