@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Time.NETConnector.Communication;
@@ -104,7 +105,8 @@ namespace Time.NETConnector.Tests
             {
                 GazBoardManager board = Board(pty, 1);
                 board.AddTrigger(Trigger(7, "C0", Now()));
-                Assert.Matches(@"^007\. +0:0\d\.\d", pty.ReadLine(l => l.StartsWith("007.")));
+                // one line on the board: the running time to a tenth of a second
+                pty.ReadLine(l => Regex.IsMatch(l, @"^007\. +0:0\d\.\d  "));
 
                 board.HandleHeatRanking(new Dictionary<int, RankingDto.RankingEntryDto>
                 {

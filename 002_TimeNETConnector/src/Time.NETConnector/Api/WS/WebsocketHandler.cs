@@ -24,6 +24,7 @@ namespace Time.NETConnector.Api.WS
         private const string _INDIVIDUAL_REPLY_QUEUE = "/user/queue/reply";
         private const string _HEADER_SUBSCRIPTION = "subscription";
         private const int _RECONNECT_DELAY_MS = 1000;
+        private const int _CONNECT_TIMEOUT_MS = 3000;
 
         private readonly string _url;
         private readonly bool _autoReconnect;
@@ -66,7 +67,23 @@ namespace Time.NETConnector.Api.WS
                 socket.Error += (s, e) => SocketError(socket, e.Exception);
                 socket.Closed += (s, e) => SocketClosed(socket);
                 socket.Open();
+                // a connection that is not established in time is given up and opened again
+                Task.Delay(_CONNECT_TIMEOUT_MS).ContinueWith(t => ConnectTimedOut(socket));
             }
+        }
+
+        private void ConnectTimedOut(WebSocket socket)
+        {
+            lock (_socketLock)
+            {
+                if (socket != _socket || _connected || _closed)
+                {
+                    return;
+                }
+            }
+            Logging.Warn("Websocket connection timed out: " + _url);
+            SocketClosed(socket);
+            socket.Close();
         }
 
         public void Close()
