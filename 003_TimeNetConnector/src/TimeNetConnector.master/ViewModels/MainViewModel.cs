@@ -49,6 +49,7 @@ namespace TimeNetConnector.ViewModels
         private WebsocketHandler<SportEventDetailDto> _eventHandler;
         private WebsocketHandler<ServerTimeDto> _serverTimeHandler;
         private WebsocketHandler<TimingPointBalanceDto> _tpHandler;
+        private ServerTimeViewModel _serverTimeView;
 
         #region commands
         public ICommand Login { get; set; }
@@ -257,6 +258,7 @@ namespace TimeNetConnector.ViewModels
             Update = new BaseCommand(SoftwarUpdateCommand);
             ShowCompetitors = new BaseCommand(ShowCompetitorsCommand);
             ExcelImport = new BaseCommand(ExcelImportCommand);
+            ServerTime = new BaseCommand(ServerTimeCommand);
         }
 
         private void ExcelImportCommand(object columns)
@@ -772,6 +774,13 @@ namespace TimeNetConnector.ViewModels
             ContentViewModel = deviceView;
         }
 
+        private void ServerTimeCommand(object obj)
+        {
+            _serverTimeView?.Close();
+            _serverTimeView = new ServerTimeViewModel(IsDev);
+            ContentViewModel = _serverTimeView;
+        }
+
         private void OpenSettingsCommand(object obj)
         {
             BaseViewModel view = new SettingsViewModel(this);
@@ -825,7 +834,7 @@ namespace TimeNetConnector.ViewModels
             foreach (var view in _views)
             {
                 view.Value.Close();
-                if (view.Key != View.LOGIN && view.Key != View.SETTINGS_VIEW)
+                if (view.Key != View.LOGIN && view.Key != View.SETTINGS && view.Key != View.HOME)
                 {
                     removedViews.Add(view.Key);
                 }

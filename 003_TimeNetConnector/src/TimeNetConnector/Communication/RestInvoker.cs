@@ -78,7 +78,7 @@ namespace TimeNetConnector.Communication
             try
             {
                 var credentials = CredentialManager.RetrieveCreadentials();
-                new LoginCommand(credentials.GetUsername(), credentials.GetPassword());
+                new LoginCommand(credentials.GetUsername(), credentials.GetPassword()).Execute(_api);
             }
             catch (NoStoredCredentialsException)
             {

@@ -396,16 +396,16 @@ namespace TimeNetConnector.ViewModels
                 {
                     switch (args.NotificationType)
                     {
-                        case NotificationType.CREATED:
+                        case NotificationType.ENTITY_ADD:
                             _event.Competitors.Add(comp);
                             addCompetitorToTable(args.Entity);
                             break;
 
-                        case NotificationType.UPDATED:
+                        case NotificationType.ENTITY_UPDATE:
                             updateCompetitor(comp);
                             break;
 
-                        case NotificationType.DELETED:
+                        case NotificationType.ENTITY_DELETE:
                             _event.Competitors.Remove(comp);
                             deleteCompetitor(comp);
                             break;
@@ -425,7 +425,7 @@ namespace TimeNetConnector.ViewModels
                     Logging.Info("Competitor bulk update received");
                     foreach (CompetitorDto comp in comps)
                     {
-                        if (type == NotificationType.BULK_CREATED)
+                        if (type == NotificationType.BULK_ADD)
                         {
                             _event.Competitors.Add(comp);
                             addCompetitorToTable(comp);
@@ -559,7 +559,7 @@ namespace TimeNetConnector.ViewModels
                 case FieldType.DATE:
                     return typeof(String);
 
-                case FieldType.NUMBER:
+                case FieldType.FLOAT:
                     return typeof(float);
 
                 case FieldType.INTEGER:

@@ -10,8 +10,6 @@ using Time.NETConnector.Api.WS;
 using Time.NETConnector.Api.WS.Args;
 using Time.NETConnector.Dto;
 using Time.NETConnector.Protocol;
-using TimeNetConnector.Handling;
-using TimeNetConnector.Progression;
 using TimeNetConnector.Util;
 using static Time.NETConnector.Dto.TimingSetupDto;
 

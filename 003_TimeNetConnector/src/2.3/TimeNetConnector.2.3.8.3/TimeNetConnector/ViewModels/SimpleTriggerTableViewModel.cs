@@ -14,7 +14,6 @@ using Time.NETConnector.Communication;
 using Time.NETConnector.Dto;
 using Time.NETConnector.Protocol;
 using TimeNetConnector.Communication;
-using TimeNetConnector.Progression;
 using TimeNetConnector.Util;
 
 namespace TimeNetConnector.ViewModels

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace TimeNetConnector.UserControls
+{
+    public partial class MessageDialog : UserControl
+    {
+        public MessageDialog()
+        {
+            InitializeComponent();
+        }
+    }
+}

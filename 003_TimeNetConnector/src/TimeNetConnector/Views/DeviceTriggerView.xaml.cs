@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace TimeNetConnector.Views
+{
+    public partial class DeviceTriggerView : UserControl
+    {
+        public DeviceTriggerView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace TimeNetConnector.Views.Dialogs
+{
+    public partial class PopupDialog : UserControl
+    {
+        public PopupDialog()
+        {
+            InitializeComponent();
+        }
+    }
+}

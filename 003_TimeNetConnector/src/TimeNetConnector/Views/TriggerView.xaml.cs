@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace TimeNetConnector.Views
+{
+    public partial class TriggerView : UserControl
+    {
+        public TriggerView()
+        {
+            InitializeComponent();
+        }
+    }
+}
