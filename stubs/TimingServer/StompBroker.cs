@@ -2,6 +2,7 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Channels;
 
 namespace TimingServer
@@ -164,7 +165,8 @@ namespace TimingServer
 
         private static string Unescape(string value)
         {
-            return value.Replace("\\c", ":").Replace("\\n", "\n").Replace("\\r", "\r").Replace("\\\\", "\\");
+            // one pass, so that an escaped backslash before 'c', 'n' or 'r' stays a backslash
+            return Regex.Replace(value, @"\\(.)", m => m.Groups[1].Value == "c" ? ":" : m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value == "r" ? "\r" : m.Groups[1].Value);
         }
     }
 }
