@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
@@ -199,6 +200,63 @@ namespace Time.NETConnector.Tests
         }
 
         [Fact]
+        public void HandlersConnectingAtOnceEachGetTheirNextPushOnceAlsoAfterReconnectingTogether()
+        {
+            using (Stub stub = new Stub().LogIn())
+            {
+                for (int round = 0; round < 5; round++)
+                {
+                    ConcurrentDictionary<string, int> pushes = new ConcurrentDictionary<string, int>();
+                    Action<string> push = key => pushes.AddOrUpdate(key, 1, (k, n) => n + 1);
+                    Received<long> times = new Received<long>();
+                    Received<bool> established = new Received<bool>();
+                    Received<bool> reconnected = new Received<bool>();
+
+                    SportEventHandler eventHandler = new SportEventHandler(false);
+                    eventHandler.IndividualEntityReceived += a => push("reply " + a.Entity.Competitors.Single(c => c.Id == "c1").StartNumber);
+                    eventHandler.EntityReceived += a => push("event " + a.Entity.Competitors.Single(c => c.Id == "c1").StartNumber);
+                    TimingPointBalanceHandler balanceHandler = new TimingPointBalanceHandler(false);
+                    balanceHandler.EntityReceived += a => push("balance " + a.Entity.Balance);
+                    ServerTimerHandler timeHandler = new ServerTimerHandler(false);
+                    timeHandler.EntityReceived += a => { push("time " + a.Entity.Timestamp); times.Add(a.Entity.Timestamp); };
+                    GeneralHandler<CompetitorDto> competitorHandler = new GeneralHandler<CompetitorDto>("/topic/sportevents/{0}/update",
+                        new Regex(@"^/topic/sportevents/[0-9A-Za-z-]*/update$"), false);
+                    competitorHandler.EntityReceived += a => push("competitor " + a.Entity.StartNumber);
+                    DevicesTriggerHandler devicesHandler = new DevicesTriggerHandler(false, "u1");
+                    devicesHandler.EntityReceived += a => push("user " + a.Entity.Timestamp);
+                    TriggerHandler triggerHandler = new TriggerHandler(false);
+                    triggerHandler.EntityReceived += a => push("device " + a.Entity.Timestamp);
+
+                    Join(eventHandler, () => { eventHandler.SubscribeForIndividualReplies(); eventHandler.SubscribeById("e1"); }, established, reconnected);
+                    Join(balanceHandler, () => balanceHandler.SubscribeById("u1"), established, reconnected);
+                    Join(timeHandler, () => timeHandler.SubscribeTopic(), established, reconnected);
+                    Join(competitorHandler, () => competitorHandler.SubscribeById("e1"), established, reconnected);
+                    Join(devicesHandler, () => devicesHandler.SubscribeTopic(), established, reconnected);
+                    Join(triggerHandler, () => triggerHandler.SubscribeTopic("/topic/device/1001/trigger"), established, reconnected);
+                    for (int i = 0; i < 6; i++)
+                    {
+                        established.Next(null, 10000);
+                    }
+                    PushAndAssertEachOnce(stub, pushes, times, 2 * round);
+
+                    stub.Send(HttpMethod.Post, "/stub/websockets/close");
+                    for (int i = 0; i < 6; i++)
+                    {
+                        reconnected.Next(null, 15000);
+                    }
+                    PushAndAssertEachOnce(stub, pushes, times, 2 * round + 1);
+
+                    eventHandler.Close();
+                    balanceHandler.Close();
+                    timeHandler.Close();
+                    competitorHandler.Close();
+                    devicesHandler.Close();
+                    triggerHandler.Close();
+                }
+            }
+        }
+
+        [Fact]
         public void Mt1TriggerHandlerTurnsHeatRunChangesIntoTriggers()
         {
             using (Stub stub = new Stub().LogIn())
@@ -297,6 +355,39 @@ namespace Time.NETConnector.Tests
                 Assert.Equal(twin.Id, device.DigitalTwinId);
                 Assert.Equal(5, device.TimingPoints);
             }
+        }
+
+        // subscribes as the program does on the first connection and again on a reconnection, and connects
+        private static void Join<T>(WebsocketHandler<T> handler, Action subscribe, Received<bool> established, Received<bool> reconnected)
+        {
+            handler.ConnectionEstablished += () => { subscribe(); established.Add(true); };
+            handler.ConnectionReconnected += () => { subscribe(); reconnected.Add(true); };
+            handler.Connect();
+        }
+
+        // step n sets start number 100 + n for c1, starts a new run (one timing point, removed after) and posts a trigger of 1001;
+        // every push, these and the server time, must arrive exactly once
+        private static void PushAndAssertEachOnce(Stub stub, ConcurrentDictionary<string, int> pushes, Received<long> times, int step)
+        {
+            long since = DateTime.UtcNow.Ticks - new DateTime(1970, 1, 1).Ticks;
+            TakeSubscriptions();
+            new UpdateCompetitorCommand("e1", "c1", 100 + step, null).Execute(stub.Api);
+            HeatRunDto run = RunTimes(stub, Section("START", _NOW));
+            stub.Send(HttpMethod.Post, "/stub/devices/1001/trigger", "{\"timestamp\":" + (_NOW + step) + ",\"timingChannel\":\"C0\"}");
+            times.Next(t => t > since);
+
+            // the reply on subscribing holds c1's start number of the step before
+            string[] keys = { "reply " + (step == 0 ? 1 : 99 + step), "event " + (100 + step), "competitor " + (100 + step),
+                "balance " + (49 - step), "device " + (_NOW + step), "user " + (_NOW + step) };
+            DateTime deadline = DateTime.UtcNow.AddSeconds(5);
+            while (!keys.All(pushes.ContainsKey) && DateTime.UtcNow < deadline)
+            {
+                System.Threading.Thread.Sleep(50);
+            }
+            System.Threading.Thread.Sleep(300);
+            Assert.Equal(keys.Select(k => k + ": 1"), keys.Select(k => k + ": " + pushes.GetValueOrDefault(k)));
+            Assert.DoesNotContain(pushes, p => p.Value > 1);
+            stub.Send(HttpMethod.Delete, "/stub/events/e1/heats/e1-h1/runs/" + run.RunId);
         }
 
         private static HeatRunDto RunTimes(Stub stub, ManualTriggerDto section)

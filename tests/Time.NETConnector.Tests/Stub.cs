@@ -31,7 +31,8 @@ namespace Time.NETConnector.Tests
         {
             _app = StubServer.Create(new[] { "--urls", "http://127.0.0.1:0", "--data", Path.Combine(AppContext.BaseDirectory, "data.json") });
             _app.StartAsync().Wait();
-            Url = StubServer.Address(_app);
+            // a host name: WebSocket4Net's connect to an IP literal never opens when the connect completes at once (often on loopback)
+            Url = StubServer.Address(_app).Replace("127.0.0.1", "localhost");
             ApiUrls.BaseUrl = Url;
             ApiUrls.BaseUrlDev = Url;
             Api = new Mt1RestApiController(Url);

@@ -24,7 +24,6 @@ namespace Time.NETConnector.Api.WS
         private const string _INDIVIDUAL_REPLY_QUEUE = "/user/queue/reply";
         private const string _HEADER_SUBSCRIPTION = "subscription";
         private const int _RECONNECT_DELAY_MS = 1000;
-        private const int _CONNECT_TIMEOUT_MS = 3000;
 
         private readonly string _url;
         private readonly bool _autoReconnect;
@@ -62,28 +61,12 @@ namespace Time.NETConnector.Api.WS
                 _connected = false;
                 _socket = new WebSocket(_url);
                 WebSocket socket = _socket;
-                socket.Opened += (s, e) => Send(socket, StompMessageBuilder.Instance.ConnectMessage().Build());
+                socket.Opened += (s, e) => Send(socket, Build(b => b.ConnectMessage()));
                 socket.MessageReceived += (s, e) => FrameReceived(e.Message);
                 socket.Error += (s, e) => SocketError(socket, e.Exception);
                 socket.Closed += (s, e) => SocketClosed(socket);
                 socket.Open();
-                // a connection that is not established in time is given up and opened again
-                Task.Delay(_CONNECT_TIMEOUT_MS).ContinueWith(t => ConnectTimedOut(socket));
             }
-        }
-
-        private void ConnectTimedOut(WebSocket socket)
-        {
-            lock (_socketLock)
-            {
-                if (socket != _socket || _connected || _closed)
-                {
-                    return;
-                }
-            }
-            Logging.Warn("Websocket connection timed out: " + _url);
-            SocketClosed(socket);
-            socket.Close();
         }
 
         public void Close()
@@ -95,7 +78,7 @@ namespace Time.NETConnector.Api.WS
                 _subscriptions.Clear();
                 if (_socket != null && _socket.State == WebSocketState.Open)
                 {
-                    Send(_socket, StompMessageBuilder.Instance.SetCommand(StompCommand.DISCONNECT).Build());
+                    Send(_socket, Build(b => b.SetCommand(StompCommand.DISCONNECT)));
                 }
                 _socket?.Close();
             }
@@ -139,11 +122,19 @@ namespace Time.NETConnector.Api.WS
 
         private void SendSubscription(string topic, string id)
         {
-            Send(_socket, StompMessageBuilder.Instance
+            Send(_socket, Build(b => b
                 .SetCommand(StompCommand.SUBSCRIBE)
                 .AddId(id)
-                .AddDestination(topic)
-                .Build());
+                .AddDestination(topic)));
+        }
+
+        // the one builder serves the socket threads of every handler: each frame is built under its lock
+        private static StompMessage Build(Func<StompMessageBuilder, StompMessageBuilder> frame)
+        {
+            lock (StompMessageBuilder.Instance)
+            {
+                return frame(StompMessageBuilder.Instance).Build();
+            }
         }
 
         private void Send(WebSocket socket, StompMessage message)
