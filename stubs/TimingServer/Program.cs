@@ -3,8 +3,8 @@
 // /devices/websocket. It is not the real service. It keeps its state in memory, loaded at start from
 // data.json (or the file given with --data), answers in the library's envelope {"status": ..., "data": [...]}
 // and pushes every change on the topics the library's handlers subscribe. Paths under /stub/ stand in for a
-// timing device and the race office: post a device trigger, cancel or remove a run, end every websocket,
-// drop every session.
+// timing device and the race office: post a device trigger, cancel or remove a run, remove a section time,
+// reset a heat, end every websocket, drop every session.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -377,14 +377,13 @@ namespace TimingServer
                 return _OK;
             }
 
-            // pushes the heat run and the heat's ranking recomputed from its finished, not cancelled runs
+            // pushes the heat run, the heat's ranking recomputed from its finished, not cancelled runs and the event's ranking
             private JsonNode PublishRun(JsonNode sportEvent, JsonNode heat, JsonNode run, string notificationType)
             {
                 JsonNode heatRun = run.DeepClone();
                 heatRun["heatId"] = Text(heat, "id");
                 int rank = 0;
-                JsonArray entries = new JsonArray(Entries(heat)
-                    .Where(r => r["data"]["sections"]["START"] != null && r["data"]["sections"]["FINISH"] != null && Text(r["data"], "cancellation") == _NOT_CANCELLED)
+                JsonArray entries = new JsonArray(FinishedRuns(heat)
                     .Select(r => new { Run = r, RunTime = Time(r, "FINISH") - Time(r, "START") })
                     .OrderBy(r => r.RunTime)
                     .Select(r => (JsonNode)new JsonObject
@@ -399,7 +398,37 @@ namespace TimingServer
                 string topic = EventTopic(Text(sportEvent, "id"));
                 _broker.Publish(topic, Envelope("HeatRunDto", notificationType, heatRun));
                 _broker.Publish(topic, Envelope("HeatRankingDto", "ENTITY_UPDATE", new JsonObject { ["heatId"] = Text(heat, "id"), ["entries"] = entries.DeepClone() }));
+                _broker.Publish(topic, Envelope("EventRankingDto", "ENTITY_UPDATE", EventRanking(sportEvent)));
                 return heatRun;
+            }
+
+            // each competitor's total run time over the event's heats, ranked ascending
+            private static JsonNode EventRanking(JsonNode sportEvent)
+            {
+                int rank = 0;
+                sportEvent["overallRanking"] = new JsonObject
+                {
+                    ["eventId"] = Text(sportEvent, "id"),
+                    ["entries"] = new JsonArray(sportEvent["heats"].AsArray()
+                        .SelectMany(FinishedRuns)
+                        .GroupBy(r => Text(r, "competitorId"))
+                        .Select(g => new { CompetitorId = g.Key, RunTime = g.Sum(r => Time(r, "FINISH") - Time(r, "START")) })
+                        .OrderBy(c => c.RunTime)
+                        .Select(c => (JsonNode)new JsonObject
+                        {
+                            ["competitorId"] = c.CompetitorId,
+                            ["rank"] = ++rank,
+                            ["runTime"] = c.RunTime,
+                            ["state"] = "FINISHED"
+                        }).ToArray())
+                };
+                return sportEvent["overallRanking"];
+            }
+
+            private static IEnumerable<JsonNode> FinishedRuns(JsonNode heat)
+            {
+                return Entries(heat).Where(r => r["data"]["sections"]["START"] != null && r["data"]["sections"]["FINISH"] != null
+                    && Text(r["data"], "cancellation") == _NOT_CANCELLED);
             }
 
             private static long Time(JsonNode run, string section)
@@ -533,6 +562,18 @@ namespace TimingServer
                         string body = Envelope("TriggerDto", "ENTITY_ADD", trigger);
                         _broker.Publish("/topic/device/" + id + "/trigger", body);
                         _broker.Publish("/topic/user/" + Text(device, "ownerId") + "/devices/trigger", body);
+                        // the stub assigns no trigger to a run: a running event that times with this channel is told so
+                        string channel = Text(trigger, "timingChannel");
+                        foreach (JsonNode sportEvent in Array("events").Where(e => Text(e, "state") == "LIVE" || Text(e, "state") == "ACTIVE")
+                            .Where(e => e["setup"]["sections"].AsArray().Any(t => t["devices"].AsArray().Any(d => Text(d, "deviceId") == id && Text(d, "channel") == channel))))
+                        {
+                            _broker.Publish(EventTopic(Text(sportEvent, "id")), Envelope("EventLogMessageDto", "ENTITY_ADD", new JsonObject
+                            {
+                                ["type"] = "UNHANDLED_TRIGGER",
+                                ["message"] = "Trigger of device " + id + " on channel " + channel + " is not assigned to a run",
+                                ["timestamp"] = trigger["timestamp"]?.GetValue<long>()
+                            }));
+                        }
                         return Answer(_OK, trigger);
                     }
                 });
@@ -549,6 +590,38 @@ namespace TimingServer
                         heat["heatCycle"]["entries"].AsArray().Remove(run);
                         return "ENTITY_DELETE";
                     }));
+                // the race office removes a section time of a run
+                _app.MapDelete("/stub/events/{eventId}/heats/{heatId}/runs/{runId}/sections/{section}", (string eventId, string heatId, string runId, string section) =>
+                    ChangeRun(eventId, heatId, runId, (heat, run) =>
+                    {
+                        JsonObject sections = run["data"]["sections"].AsObject();
+                        sections.Remove(section);
+                        run["state"] = sections.ContainsKey("FINISH") ? "FINISHED" : "RUNNING";
+                        _broker.Publish(EventTopic(eventId), Envelope("RunDto", "ENTITY_UPDATE", new JsonObject
+                        {
+                            ["id"] = runId,
+                            ["competitor"] = Find(Find("events", eventId)["competitors"].AsArray(), Text(run, "competitorId")).DeepClone(),
+                            ["sections"] = sections.DeepClone()
+                        }));
+                        return "ENTITY_UPDATE";
+                    }));
+                // the race office resets a heat: every run of it goes
+                _app.MapPost("/stub/events/{eventId}/heats/{heatId}/reset", (string eventId, string heatId) =>
+                {
+                    lock (_lock)
+                    {
+                        JsonNode sportEvent = Find("events", eventId);
+                        JsonNode heat = sportEvent == null ? null : Find(sportEvent["heats"].AsArray(), heatId);
+                        if (heat == null)
+                        {
+                            return Answer(_HEAT_DOES_NOT_EXIST);
+                        }
+                        heat["heatCycle"]["entries"].AsArray().Clear();
+                        heat["ranking"] = new JsonObject { ["entries"] = new JsonArray() };
+                        _broker.Publish(EventTopic(eventId), Envelope("HeatDto", "ENTITY_UPDATE", heat));
+                        return Answer(_OK, heat);
+                    }
+                });
                 _app.MapPost("/stub/websockets/close", () =>
                 {
                     _broker.CloseAll();

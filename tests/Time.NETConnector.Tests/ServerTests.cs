@@ -295,6 +295,43 @@ namespace Time.NETConnector.Tests
         }
 
         [Fact]
+        public void Mt1TriggerHandlerClearsRemovedSectionsAndResetHeatsAndPassesOnEventRankingAndLog()
+        {
+            using (Stub stub = new Stub().LogIn())
+            {
+                Received<TriggerDto> clears = new Received<TriggerDto>();
+                Received<Dto.Ranking.EventRankingDto> rankings = new Received<Dto.Ranking.EventRankingDto>();
+                Received<EventLogMessageDto> log = new Received<EventLogMessageDto>();
+                Received<SportEventDetailDto> updates = new Received<SportEventDetailDto>();
+                Logic.Mt1TriggerHandler handler = new Logic.Mt1TriggerHandler(new GetEventDetailCommand("e1").Execute(stub.Api), false);
+                handler.TriggerReceived += (s, t) => { if (TriggerDto.mapTypeString(t.Type) == TriggerType.CLEAR) clears.Add(t); };
+                handler.EventRankingReceived += (s, r) => rankings.Add(r);
+                handler.EventLogMessageReceived += (s, m) => log.Add(m);
+                handler.EventUpdateReceived += (s, e) => updates.Add(e);
+                updates.Next(null, 10000);
+                TakeSubscriptions();
+
+                stub.Send(HttpMethod.Post, "/stub/devices/1001/trigger", "{\"timestamp\":" + _NOW + ",\"timingChannel\":\"C1\"}");
+                EventLogMessageDto message = log.Next();
+                Assert.Equal(EventLogType.UNHANDLED_TRIGGER, message.Type);
+                Assert.Equal(_NOW, message.Timestamp);
+
+                HeatRunDto run = new ManualTriggerCompetitorUpdateCommand("u1", "e1", "e1-h1", "c1", false, new List<ManualTriggerDto>
+                    { Section("START", _NOW), Section("INTERMEDIATE1", _NOW + 300000000), Section("FINISH", _NOW + 640000000) }).Execute(stub.Api);
+                new ManualTriggerCompetitorUpdateCommand("u1", "e1", "e1-h2", "c1", false, new List<ManualTriggerDto>
+                    { Section("START", _NOW), Section("FINISH", _NOW + 500000000) }).Execute(stub.Api);
+                Assert.Equal(1140000000, rankings.Next(r => r.Entries.Count == 1 && r.Entries[0].RunTime > 640000000).Entries[0].RunTime);
+
+                stub.Send(HttpMethod.Delete, "/stub/events/e1/heats/e1-h1/runs/" + run.RunId + "/sections/INTERMEDIATE1");
+                AssertTrigger(clears.Next(), "C2", TriggerType.CLEAR, _NOW + 300000000);
+
+                stub.Send(HttpMethod.Post, "/stub/events/e1/heats/e1-h1/reset");
+                Assert.Equal(new[] { "C0", "C1" }, new[] { clears.Next(), clears.Next() }.Select(t => t.TimingChannel).OrderBy(c => c));
+                handler.Close();
+            }
+        }
+
+        [Fact]
         public void ReadCommandsAnswerFromTheServerState()
         {
             using (Stub stub = new Stub().LogIn())
