@@ -10,7 +10,7 @@ namespace Time.NETConnector.Tests
     public class ExcelTests
     {
         [Fact]
-        public void AnXlsSheetIsCopiedIntoAnXlsxFileBesideIt()
+        public void AnXlsSheetIsCopiedIntoANewXlsxFileInTheTempFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "xls-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -25,9 +25,12 @@ namespace Time.NETConnector.Tests
             {
                 workbook.Write(stream);
             }
+            string earlierExport = Path.Combine(folder, "competitors.xlsx");
+            File.WriteAllText(earlierExport, "earlier export");
 
             string xlsx = ExcelUtil.ConvertXlsToXlsx(xls);
-            Assert.Equal(Path.Combine(folder, "competitors.xlsx"), xlsx);
+            Assert.Equal(Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar), Path.GetDirectoryName(xlsx));
+            Assert.Equal("earlier export", File.ReadAllText(earlierExport));
             using (ExcelPackage package = new ExcelPackage(new FileInfo(xlsx)))
             {
                 ExcelWorksheet worksheet = package.Workbook.Worksheets["Startlist"];
@@ -36,6 +39,7 @@ namespace Time.NETConnector.Tests
                 Assert.Equal("Müller", worksheet.Cells[2, 2].Text);
             }
             Directory.Delete(folder, true);
+            File.Delete(xlsx);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using ExcelDataReader;
@@ -8,12 +9,12 @@ namespace Time.NETConnector
     public class ExcelUtil
     {
         /**
-         * Copies the first sheet of an .xls file into an .xlsx file beside it and returns the path of the copy.
+         * Copies the first sheet of an .xls file into a new .xlsx file in the temp folder and returns the path of the copy.
          */
         public static string ConvertXlsToXlsx(string path)
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            string xlsxPath = Path.ChangeExtension(path, ".xlsx");
+            string xlsxPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(path) + "-" + Guid.NewGuid().ToString("N") + ".xlsx");
 
             using (FileStream stream = File.Open(path, FileMode.Open, FileAccess.Read))
             using (IExcelDataReader reader = ExcelReaderFactory.CreateBinaryReader(stream))

@@ -77,6 +77,11 @@ namespace TimeNetConnector.ViewModels
             get => contentViewModel;
             set
             {
+                if (value != _serverTimeView)
+                {
+                    _serverTimeView?.Close();
+                    _serverTimeView = null;
+                }
                 contentViewModel = value;
                 RaisePropertyChangedEvent("ContentViewModel");
             }
@@ -319,7 +324,7 @@ namespace TimeNetConnector.ViewModels
 
                     UnregisterEvents(_views[args.Current]);
                     var simpleTriggerView = new SimpleTriggerTableViewModel(_tcpServer, _serialComAscii, _restInvoker, this, args.Data as List<DeviceDto>, _currentUserId);
-                    _views.AddOrUpdate(View.SIMPLE_TRIGGER, simpleTriggerView, (key, oldValue) => simpleTriggerView);
+                    _views.AddOrUpdate(View.SIMPLE_TRIGGER, simpleTriggerView, (key, oldValue) => { oldValue.Close(); return simpleTriggerView; });
                     ContentViewModel = _views[args.Destination];
                     break;
                 case View.HOME:
@@ -678,7 +683,7 @@ namespace TimeNetConnector.ViewModels
             if (selectedEvent != null)
             {
                 var triggerView = new TriggerViewModel(selectedEvent, _tcpServer, _serialComAscii, _restInvoker, this, _serialComGAZ);
-                _views.AddOrUpdate(View.TRIGGER, triggerView, (key, oldValue) => triggerView);
+                _views.AddOrUpdate(View.TRIGGER, triggerView, (key, oldValue) => { oldValue.Close(); return triggerView; });
                 ContentViewModel = triggerView;
                 homeView.Close();
             }
@@ -701,7 +706,7 @@ namespace TimeNetConnector.ViewModels
             if (selectedEvent != null)
             {
                 var triggerView = new DaldemexAsciiTriggerViewModel(IsDev, selectedEvent);
-                _views.AddOrUpdate(View.ASCII_TRIGGER, triggerView, (key, oldValue) => triggerView);
+                _views.AddOrUpdate(View.ASCII_TRIGGER, triggerView, (key, oldValue) => { oldValue.Close(); return triggerView; });
                 ContentViewModel = triggerView;
             }
             else
@@ -847,6 +852,7 @@ namespace TimeNetConnector.ViewModels
                 }
                 tmpView?.Close();
             }
+            _serverTimeView?.Close();
             StatusViewModel.SelectedCOMPort = null;
             StatusViewModel.SelectedGAZPort = null;
         }

@@ -36,7 +36,7 @@ namespace TimeNetConnector.Util
         public static List<string> LoadRegistryListValue(string key, string name)
         {
             string[] values = Load(key, name) as string[];
-            return values == null ? new List<string>() : values.ToList();
+            return values?.ToList();
         }
 
         public static void SaveRegistryValue(string key, string name, List<string> values)

@@ -173,6 +173,7 @@ namespace TimeNetConnector.ViewModels
         {
             _triggerHandler.Close();
             _gazBoard?.Stop();
+            _gazBoard?.ClearLanes();
         }
     }
 }
