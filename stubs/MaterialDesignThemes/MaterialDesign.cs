@@ -16,7 +16,7 @@ namespace MaterialDesignThemes.Wpf
 {
     public enum PackIconKind
     {
-        Alert, AlertCircleOutline, InformationOutline, Update, Home, Timer, Devices, Refresh, Settings, Close, Logout, Account
+        Alert, AlertCircleOutline, InformationOutline, Update
     }
 
     // the kind of the icon, shown as its name

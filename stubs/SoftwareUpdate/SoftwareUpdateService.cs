@@ -7,23 +7,19 @@ namespace SoftwareUpdate
 {
     public class SoftwareUpdateServiceSettings
     {
-        public string ProductId { get; private set; }
         public TimeSpan AutomaticallyCheckForUpdates { get; set; }
 
         public SoftwareUpdateServiceSettings(string productId)
         {
-            ProductId = productId;
         }
     }
 
     public class SoftwareUpdateService
     {
-        public SoftwareUpdateServiceSettings Settings { get; private set; }
         public Version CurrentVersion { get; set; }
 
         public SoftwareUpdateService(SoftwareUpdateServiceSettings settings)
         {
-            Settings = settings;
         }
 
         // true when an update was installed and the program has to close: never here

@@ -97,7 +97,6 @@ namespace TimingServer
             switch (command)
             {
                 case "CONNECT":
-                case "STOMP":
                     connection.Outbox.Writer.TryWrite("CONNECTED\nversion:1.2\nheart-beat:0,0\nserver:TimingServer-stub\n\n\0");
                     break;
                 case "SUBSCRIBE":
@@ -108,14 +107,7 @@ namespace TimingServer
                         SendTo(connection, StompReplyQueue, reply);
                     }
                     break;
-                case "UNSUBSCRIBE":
-                    connection.Subscriptions.TryRemove(headers.GetValueOrDefault("id") ?? "", out _);
-                    break;
                 case "DISCONNECT":
-                    if (headers.ContainsKey("receipt"))
-                    {
-                        connection.Outbox.Writer.TryWrite("RECEIPT\nreceipt-id:" + Escape(headers["receipt"]) + "\n\n\0");
-                    }
                     connection.Subscriptions.Clear();
                     break;
                 default:

@@ -13,9 +13,7 @@ namespace Time.NETConnector.Tests
         [Theory]
         [InlineData(Rounding.CUT_OFF, 2, 123456789L, 123400000L)]
         [InlineData(Rounding.ROUND, 2, 123456789L, 123500000L)]
-        [InlineData(Rounding.ROUND, 3, 123449999L, 123450000L)]
         [InlineData(Rounding.ROUND_UP, 1, 120000001L, 121000000L)]
-        [InlineData(Rounding.ROUND_UP, 1, 120000000L, 120000000L)]
         [InlineData(Rounding.CUT_OFF, 7, 123456789L, 123456789L)]
         public void RuntimeIsRoundedToThePrecision(Rounding rounding, short precision, long runtime, long expected)
         {

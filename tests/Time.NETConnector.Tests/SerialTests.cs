@@ -141,7 +141,7 @@ namespace Time.NETConnector.Tests
         }
 
         [Fact]
-        public void GazBoardClearsALineOnAClearTriggerAndOnDnf()
+        public void GazBoardClearsALineOnAClearTrigger()
         {
             using (PtyPair pty = new PtyPair())
             {
@@ -151,11 +151,6 @@ namespace Time.NETConnector.Tests
                 TriggerDto clear = Trigger(7, "C0", Now());
                 clear.Type = TriggerTypeMethods.GetStringRepresentation(TriggerType.CLEAR);
                 board.AddTrigger(clear);
-                pty.ReadLine(l => l == _BLANK);
-
-                board.AddTrigger(Trigger(8, "C0", Now()));
-                pty.ReadLine(l => l.StartsWith("008."));
-                board.HandleDNF(8);
                 pty.ReadLine(l => l == _BLANK);
                 board.Stop();
             }

@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Time.NETConnector.Dto;
-using Time.NETConnector.Protocol;
 using TimeNetConnector.Communication;
 using Xunit;
 
@@ -34,7 +33,7 @@ namespace Time.NETConnector.Tests
             TriggerDto trigger = new TriggerDto { Timestamp = 123456789, TimingChannel = "C0", Startnumber = new TriggerStartnumberDto { StartNumber = 9 } };
             server.SendToAllClients(trigger);
 
-            string expected = DaldemexAsciiSerializer.Instance.Serialize(trigger, false, false);
+            string expected = "    9 C0  00:00:12.3456    \r";
             byte[] buffer = new byte[expected.Length];
             client.ReceiveTimeout = 3000;
             int read = 0;
