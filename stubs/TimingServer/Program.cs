@@ -384,7 +384,7 @@ namespace TimingServer
                 heatRun["heatId"] = Text(heat, "id");
                 int rank = 0;
                 JsonArray entries = new JsonArray(FinishedRuns(heat)
-                    .Select(r => new { Run = r, RunTime = Time(r, "FINISH") - Time(r, "START") })
+                    .Select(r => new { Run = r, RunTime = RunTime(r) })
                     .OrderBy(r => r.RunTime)
                     .Select(r => (JsonNode)new JsonObject
                     {
@@ -412,7 +412,7 @@ namespace TimingServer
                     ["entries"] = new JsonArray(sportEvent["heats"].AsArray()
                         .SelectMany(FinishedRuns)
                         .GroupBy(r => Text(r, "competitorId"))
-                        .Select(g => new { CompetitorId = g.Key, RunTime = g.Sum(r => Time(r, "FINISH") - Time(r, "START")) })
+                        .Select(g => new { CompetitorId = g.Key, RunTime = g.Sum(RunTime) })
                         .OrderBy(c => c.RunTime)
                         .Select(c => (JsonNode)new JsonObject
                         {
@@ -431,9 +431,11 @@ namespace TimingServer
                     && Text(r["data"], "cancellation") == _NOT_CANCELLED);
             }
 
-            private static long Time(JsonNode run, string section)
+            // a finished run's time from START to FINISH
+            private static long RunTime(JsonNode run)
             {
-                return run["data"]["sections"][section]["timestamp_100ns"].GetValue<long>();
+                JsonNode sections = run["data"]["sections"];
+                return sections["FINISH"]["timestamp_100ns"].GetValue<long>() - sections["START"]["timestamp_100ns"].GetValue<long>();
             }
 
             private void MapDevices()
