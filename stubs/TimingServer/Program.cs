@@ -384,7 +384,7 @@ namespace TimingServer
                 heatRun["heatId"] = Text(heat, "id");
                 int rank = 0;
                 JsonArray entries = new JsonArray(FinishedRuns(heat)
-                    .Select(r => new { Run = r, RunTime = RunTime(r) })
+                    .Select(r => new { Run = r, RunTime = RunTime(sportEvent, r) })
                     .OrderBy(r => r.RunTime)
                     .Select(r => (JsonNode)new JsonObject
                     {
@@ -412,7 +412,7 @@ namespace TimingServer
                     ["entries"] = new JsonArray(sportEvent["heats"].AsArray()
                         .SelectMany(FinishedRuns)
                         .GroupBy(r => Text(r, "competitorId"))
-                        .Select(g => new { CompetitorId = g.Key, RunTime = g.Sum(RunTime) })
+                        .Select(g => new { CompetitorId = g.Key, RunTime = g.Sum(r => RunTime(sportEvent, r)) })
                         .OrderBy(c => c.RunTime)
                         .Select(c => (JsonNode)new JsonObject
                         {
@@ -431,11 +431,22 @@ namespace TimingServer
                     && Text(r["data"], "cancellation") == _NOT_CANCELLED);
             }
 
-            // a finished run's time from START to FINISH
-            private static long RunTime(JsonNode run)
+            // a finished run's time from START to FINISH in 100 ns, processed by the event's precision (decimal places) and rounding
+            private static long RunTime(JsonNode sportEvent, JsonNode run)
             {
                 JsonNode sections = run["data"]["sections"];
-                return sections["FINISH"]["timestamp_100ns"].GetValue<long>() - sections["START"]["timestamp_100ns"].GetValue<long>();
+                long runTime = sections["FINISH"]["timestamp_100ns"].GetValue<long>() - sections["START"]["timestamp_100ns"].GetValue<long>();
+                long factor = (long)Math.Pow(10, 7 - sportEvent["setup"]["precision"].GetValue<int>());
+                switch (Text(sportEvent["setup"], "rounding"))
+                {
+                    case "ROUND":
+                        runTime += factor / 2;
+                        break;
+                    case "ROUND_UP":
+                        runTime += factor - 1;
+                        break;
+                }
+                return runTime - runTime % factor;
             }
 
             private void MapDevices()

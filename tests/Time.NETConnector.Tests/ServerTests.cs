@@ -278,10 +278,10 @@ namespace Time.NETConnector.Tests
                 AssertTrigger(triggers.Next(), "C0", TriggerType.CLEAR, _NOW);
                 AssertTrigger(triggers.Next(), "C0", TriggerType.REGULAR, _NOW + 10000000);
 
-                RunTimes(stub, Section("FINISH", _NOW + 650000000));
-                AssertTrigger(triggers.Next(), "C1", TriggerType.REGULAR, _NOW + 650000000);
+                RunTimes(stub, Section("FINISH", _NOW + 650056789));
+                AssertTrigger(triggers.Next(), "C1", TriggerType.REGULAR, _NOW + 650056789);
                 Dto.Ranking.HeatRankingDto ranking = rankings.Next(r => r.Entries.Count == 1);
-                Assert.Equal(640000000, ranking.Entries[0].RunTime);
+                Assert.Equal(640100000, ranking.Entries[0].RunTime);
 
                 stub.Send(HttpMethod.Post, "/stub/events/e1/heats/e1-h1/runs/" + run.RunId + "/cancellation?reason=DSQ");
                 Assert.Equal(new[] { TriggerType.CLEAR, TriggerType.CLEAR, TriggerType.DSQ, TriggerType.DSQ },
