@@ -20,6 +20,9 @@ namespace Time.NETConnector.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
 
+            // the communicator's accepts complete on the thread pool, which the other tests can hold up on a small machine
+            ThreadPool.GetMinThreads(out int workers, out int completions);
+            ThreadPool.SetMinThreads(System.Math.Max(workers, 16), completions);
             TcpCommunicator server = new TcpCommunicator("127.0.0.1", port);
             Thread thread = new Thread(server.Start);
             thread.Start();
