@@ -263,13 +263,9 @@ namespace Time.NETConnector.Tests
             {
                 Received<TriggerDto> triggers = new Received<TriggerDto>();
                 Received<Dto.Ranking.HeatRankingDto> rankings = new Received<Dto.Ranking.HeatRankingDto>();
-                Received<SportEventDetailDto> updates = new Received<SportEventDetailDto>();
-                Logic.Mt1TriggerHandler handler = new Logic.Mt1TriggerHandler(new GetEventDetailCommand("e1").Execute(stub.Api), false);
+                Logic.Mt1TriggerHandler handler = StartTriggerHandler(stub);
                 handler.TriggerReceived += (s, t) => triggers.Add(t);
                 handler.HeatRankingReceived += (s, r) => rankings.Add(r);
-                handler.EventUpdateReceived += (s, e) => updates.Add(e);
-                updates.Next(null, 10000);
-                TakeSubscriptions();
 
                 HeatRunDto run = RunTimes(stub, Section("START", _NOW));
                 AssertTrigger(triggers.Next(), "C0", TriggerType.REGULAR, _NOW);
@@ -302,14 +298,10 @@ namespace Time.NETConnector.Tests
                 Received<TriggerDto> clears = new Received<TriggerDto>();
                 Received<Dto.Ranking.EventRankingDto> rankings = new Received<Dto.Ranking.EventRankingDto>();
                 Received<EventLogMessageDto> log = new Received<EventLogMessageDto>();
-                Received<SportEventDetailDto> updates = new Received<SportEventDetailDto>();
-                Logic.Mt1TriggerHandler handler = new Logic.Mt1TriggerHandler(new GetEventDetailCommand("e1").Execute(stub.Api), false);
+                Logic.Mt1TriggerHandler handler = StartTriggerHandler(stub);
                 handler.TriggerReceived += (s, t) => { if (TriggerDto.mapTypeString(t.Type) == TriggerType.CLEAR) clears.Add(t); };
                 handler.EventRankingReceived += (s, r) => rankings.Add(r);
                 handler.EventLogMessageReceived += (s, m) => log.Add(m);
-                handler.EventUpdateReceived += (s, e) => updates.Add(e);
-                updates.Next(null, 10000);
-                TakeSubscriptions();
 
                 stub.Send(HttpMethod.Post, "/stub/devices/1001/trigger", "{\"timestamp\":" + _NOW + ",\"timingChannel\":\"C1\"}");
                 EventLogMessageDto message = log.Next();
@@ -425,6 +417,17 @@ namespace Time.NETConnector.Tests
             Assert.Equal(keys.Select(k => k + ": 1"), keys.Select(k => k + ": " + pushes.GetValueOrDefault(k)));
             Assert.DoesNotContain(pushes, p => p.Value > 1);
             stub.Send(HttpMethod.Delete, "/stub/events/e1/heats/e1-h1/runs/" + run.RunId);
+        }
+
+        // e1's trigger flow, once it has its first event update and the server has taken its subscriptions
+        private static Logic.Mt1TriggerHandler StartTriggerHandler(Stub stub)
+        {
+            Received<SportEventDetailDto> updates = new Received<SportEventDetailDto>();
+            Logic.Mt1TriggerHandler handler = new Logic.Mt1TriggerHandler(new GetEventDetailCommand("e1").Execute(stub.Api), false);
+            handler.EventUpdateReceived += (s, e) => updates.Add(e);
+            updates.Next(null, 10000);
+            TakeSubscriptions();
+            return handler;
         }
 
         private static HeatRunDto RunTimes(Stub stub, ManualTriggerDto section)
