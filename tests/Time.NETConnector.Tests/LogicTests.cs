@@ -35,13 +35,16 @@ namespace Time.NETConnector.Tests
 
             line.Rank = 3;
             Assert.Equal("007C        1:05.43 03\r", line.SetFinishTime(GazFormat.FinishTime_HHMMSSzh_Rank, new DateTime(0).AddSeconds(65.432)));
+            Assert.Equal("007C        1:05    03\r", line.SetFinishTime(GazFormat.FinishTime_Rank, new DateTime(0).AddSeconds(65.432)));
 
             GazBoardLine addressed = new GazBoardLine(0, GazFormat.RunningTime, GazAddress.B, 12);
             string running = addressed.UpdateTime(GazFormat.RunningTime_HHMMSSz, new DateTime(0).AddMinutes(12).AddMilliseconds(3400));
-            Assert.Equal("B012.       12:03.4   \r", running);
-            Assert.Equal(23, running.Length);
-            Assert.Equal("B012A        0:04.250 \r", addressed.SetIntermediateTime(GazFormat.Intermediate, new DateTime(0).AddSeconds(4.25), 'A'));
-            Assert.Equal("B                     \r", addressed.Clear());
+            // the address goes in front of the 22 characters and the carriage return
+            Assert.Equal("B012.       12:03.4    \r", running);
+            Assert.Equal("B012A        0:04.250  \r", addressed.SetIntermediateTime(GazFormat.Intermediate, new DateTime(0).AddSeconds(4.25), 'A'));
+            addressed.Rank = 12;
+            Assert.Equal("B012C       12:03.40 12\r", addressed.SetFinishTime(GazFormat.FinishTime_HHMMSSzh_Rank, new DateTime(0).AddMinutes(12).AddMilliseconds(3400)));
+            Assert.Equal("B                      \r", addressed.Clear());
         }
 
         [Fact]

@@ -26,6 +26,8 @@ namespace Time.NETConnector.Tests
             Assert.Equal("/topic/x:y", message.Destination());
             Assert.Equal("sub-1", message.Headers["subscription"]);
             Assert.Equal("{\"a\":1}", message.Body);
+            message.Body = "{\"n\":\"Müller\"}";
+            Assert.Equal("15", message.Headers["content-length"]);
 
             StompMessage connected = StompSerializer.Instance.Deserialize("CONNECTED\nversion:1.2\nserver:a\\b\n\n\0");
             Assert.Equal("a\\b", connected.Headers["server"]);

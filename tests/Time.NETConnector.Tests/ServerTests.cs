@@ -283,6 +283,11 @@ namespace Time.NETConnector.Tests
                 Assert.Equal(new[] { TriggerType.CLEAR, TriggerType.CLEAR, TriggerType.DSQ, TriggerType.DSQ },
                     new[] { triggers.Next(), triggers.Next(), triggers.Next(), triggers.Next() }.Select(t => TriggerDto.mapTypeString(t.Type)));
 
+                // lifting the cancellation triggers the run again, once: a later update without cancellation changes nothing
+                stub.Send(HttpMethod.Post, "/stub/events/e1/heats/e1-h1/runs/" + run.RunId + "/cancellation?reason=UNDEFINED");
+                Assert.Equal(new[] { TriggerType.REGULAR, TriggerType.REGULAR }, new[] { triggers.Next(), triggers.Next() }.Select(t => TriggerDto.mapTypeString(t.Type)));
+                stub.Send(HttpMethod.Post, "/stub/events/e1/heats/e1-h1/runs/" + run.RunId + "/cancellation?reason=UNDEFINED");
+
                 stub.Send(HttpMethod.Delete, "/stub/events/e1/heats/e1-h1/runs/" + run.RunId);
                 Assert.Equal(new[] { "C0", "C1" }, new[] { triggers.Next(), triggers.Next() }
                     .Where(t => TriggerDto.mapTypeString(t.Type) == TriggerType.CLEAR).Select(t => t.TimingChannel).OrderBy(c => c));

@@ -65,7 +65,9 @@ namespace Time.NETConnector.Logic.GAZ
                     strFormat.Append(GetBaseTimeFormat(dateTime)).Append("    ");
                     break;
                 case GazFormat.RunningTime_HHMMSS:
+                case GazFormat.FinishTime_Rank:
                 case GazFormat.FinishTime_HHMMSS_Rank:
+                case GazFormat.TotalTime_Rank:
                     strFormat.Append(GetBaseTimeFormat(dateTime)).Append("    ");
                     break;
                 case GazFormat.RunningTime_HHMMSSz:
@@ -193,9 +195,9 @@ namespace Time.NETConnector.Logic.GAZ
                 _gazString.Insert(0, _address.ToString());
             }
 
-            // set the carriage return at the end of the GAZ string.
-            _gazString[22] = '\r';
-            return _gazString.ToString().Substring(0, _GAZ_STRING_LENGTH);
+            // set the carriage return at the end of the GAZ string, which the address makes one character longer.
+            int length = hasAddress ? _GAZ_STRING_LENGTH : _GAZ_STRING_LENGTH - 1;
+            return _gazString.ToString().Substring(0, length) + "\r";
         }
     }
 }

@@ -207,7 +207,7 @@ namespace Time.NETConnector.Logic
         {
             foreach (CompetitorDto competitorDto in competitorDtos)
             {
-                if(notificationType == NotificationType.ENTITY_ADD)
+                if(notificationType == NotificationType.ENTITY_ADD || notificationType == NotificationType.BULK_ADD)
                 {
                     lock (_eventLock)
                     {
@@ -616,6 +616,7 @@ namespace Time.NETConnector.Logic
         {
             int startnumber = _event.Competitors.Where(c => c.Id.Equals(heatRunDto.CompetitorId)).Single().StartNumber.Value;
             generateTriggers(heatRunDto, startnumber, TriggerType.REGULAR);
+            updateEventRun(heatRunDto);
         }
 
         private void updateEventRun(HeatRunDto heatRunDto)

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Text;
 
 namespace Time.NETConnector.Api.Stomp
 {
@@ -15,7 +16,7 @@ namespace Time.NETConnector.Api.Stomp
             set
             {
                 _body = value;
-                Headers["content-length"] = value.Length.ToString();
+                Headers["content-length"] = Encoding.UTF8.GetByteCount(value).ToString();
             }
         }
 

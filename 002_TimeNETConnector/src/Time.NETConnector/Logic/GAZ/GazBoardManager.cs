@@ -145,8 +145,8 @@ namespace Time.NETConnector.Logic.GAZ
                             }
                         }
                     }
-                    System.Threading.Thread.Sleep(5);
                 }
+                System.Threading.Thread.Sleep(5);
             }
         }
 
@@ -307,34 +307,40 @@ namespace Time.NETConnector.Logic.GAZ
 
         private void HandleC1Trigger(int bib, long timestamp, long? totalRuntime, int rank = 0)
         {
-            GazBoardLine line = _activeLines.Where(l => l.Bib == bib).FirstOrDefault();
-            if (line != null && line.FinishTimestamp100ns == 0)
+            lock (_linesLock)
             {
-                if (rank > 0)
+                GazBoardLine line = _activeLines.Where(l => l.Bib == bib).FirstOrDefault();
+                if (line != null && line.FinishTimestamp100ns == 0)
                 {
-                    line.Rank = rank;
+                    if (rank > 0)
+                    {
+                        line.Rank = rank;
+                    }
+                    if (totalRuntime != null)
+                    {
+                        line.TotalTimestamp100ns = totalRuntime.Value;
+                        return;
+                    }
+                    line.FinishTimestamp100ns = timestamp;
                 }
-                if (totalRuntime != null)
+                else if (_outstandingLines.Any(p => p.Bib == bib))
                 {
-                    line.TotalTimestamp100ns = totalRuntime.Value;
-                    return;
+                    _outstandingLines = new Queue<GazBoardLine>(_outstandingLines.Where(p => p.Bib != bib));
                 }
-                line.FinishTimestamp100ns = timestamp;
-            }
-            else if (_outstandingLines.Any(p => p.Bib == bib))
-            {
-                _outstandingLines = new Queue<GazBoardLine>(_outstandingLines.Where(p => p.Bib != bib));
             }
         }
 
         private void HandleIntermediateTrigger(TriggerDto trigger)
         {
             char splitChannel = MapIntermediateTimingChannel(trigger.TimingChannel);
-            GazBoardLine line = _activeLines.Where(l => l.Bib == trigger.Startnumber.StartNumber).FirstOrDefault();
-            if (!string.IsNullOrEmpty(splitChannel.ToString()) && line != null)
+            lock (_linesLock)
             {
-                line.IntermediateChannel = splitChannel;
-                line.IntermediateTimestamp100ns = trigger.Timestamp;
+                GazBoardLine line = _activeLines.Where(l => l.Bib == trigger.Startnumber.StartNumber).FirstOrDefault();
+                if (!string.IsNullOrEmpty(splitChannel.ToString()) && line != null)
+                {
+                    line.IntermediateChannel = splitChannel;
+                    line.IntermediateTimestamp100ns = trigger.Timestamp;
+                }
             }
         }
 
@@ -441,13 +447,16 @@ namespace Time.NETConnector.Logic.GAZ
 
         public void ClearLanes()
         {
-            foreach(var line in _activeLines.ToList())
+            lock (_linesLock)
             {
-                _activeLines.Remove(line);
-                var data = line.Clear();
-                _serialCom.WriteBlocking(data);
+                foreach(var line in _activeLines.ToList())
+                {
+                    _activeLines.Remove(line);
+                    var data = line.Clear();
+                    _serialCom.WriteBlocking(data);
+                }
+                _outstandingLines.Clear();
             }
-            _outstandingLines.Clear();
         }
 
     }
