@@ -46,9 +46,11 @@ namespace Time.NETConnector.Tests
             }
             Assert.Equal(expected, Encoding.ASCII.GetString(buffer));
 
-            client.Close();
+            // stopping while it waits for the next client closes the connected ones
             server.Stop();
             Assert.True(thread.Join(3000));
+            Assert.Equal(0, client.Client.Receive(buffer));
+            client.Close();
         }
     }
 }

@@ -46,11 +46,6 @@ namespace TimeNetConnector.Communication
                 {
                     _connectedClients.Add(InitClientConnection(server, ct));
                 }
-
-                foreach (var client in _connectedClients)
-                {
-                    client.Close();
-                }
             }
             catch (IOException e)
             {
@@ -66,6 +61,10 @@ namespace TimeNetConnector.Communication
             }
             finally
             {
+                foreach (var client in _connectedClients)
+                {
+                    client.Close();
+                }
                 server.Stop();
                 Logging.Info("Tcp server stopped.");
             }

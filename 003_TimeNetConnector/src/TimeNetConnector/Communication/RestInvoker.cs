@@ -31,17 +31,17 @@ namespace TimeNetConnector.Communication
             }
         }
 
-        public Task<T> InvokeAsync<T>(IRestCommand<T> command)
+        public async Task<T> InvokeAsync<T>(IRestCommand<T> command)
         {
             try
             {
-                return command.ExecuteAsync(_api);
+                return await command.ExecuteAsync(_api);
             }
 
             catch (SessionExpiredException)
             {
                 handleAuthorizationTimeout();
-                return RetryAsync(command);
+                return await RetryAsync(command);
             }
         }
         
@@ -58,11 +58,11 @@ namespace TimeNetConnector.Communication
             }
         }
         
-        private Task<T> RetryAsync<T>(IRestCommand<T> command)
+        private async Task<T> RetryAsync<T>(IRestCommand<T> command)
         {
             try
             {
-                return command.ExecuteAsync(_api);
+                return await command.ExecuteAsync(_api);
             }
 
             catch (SessionExpiredException)

@@ -302,26 +302,26 @@ namespace TimeNetConnector.ViewModels
 
         public override void EventChanged(SportEventDetailDto dto)
         {
-            lock (_dataLock)
+            Application.Current.Dispatcher.Invoke(() =>
             {
-                _event = dto;
-                EventName = _event.Name;
-                EventColumns.Clear();
-                foreach (RegistrationFieldDto field in _event.CompetitorData.Data)
+                lock (_dataLock)
                 {
-                    EventColumns.Add(field, field.Validation.Required);
-                }
+                    _event = dto;
+                    EventName = _event.Name;
+                    EventColumns.Clear();
+                    foreach (RegistrationFieldDto field in _event.CompetitorData.Data)
+                    {
+                        EventColumns.Add(field, field.Validation.Required);
+                    }
 
-                if (eventRegistraionFieldsChanged(dto))
-                {
-                    Application.Current.Dispatcher.Invoke(() =>
+                    if (eventRegistraionFieldsChanged(dto))
                     {
                         InitializeDataTable();
                         if (_dataGrid.Columns.Count > 0)
                             _dataGrid.Columns[0].Visibility = Visibility.Hidden;
-                    });
+                    }
                 }
-            }
+            });
 
             IList<CompetitorDto> comps = dto.Competitors;
 
@@ -339,22 +339,22 @@ namespace TimeNetConnector.ViewModels
 
             ISet<DataRow> toDelete = new HashSet<DataRow>();
 
-            lock (_dataLock)
+            Application.Current.Dispatcher.Invoke(() =>
             {
-                foreach (DataRow row in Data.Rows)
+                lock (_dataLock)
                 {
-                    if (!string.IsNullOrEmpty(row[_ID].ToString()) && comps.Where((c) => c.Id == row[_ID].ToString()).Count() == 0)
+                    foreach (DataRow row in Data.Rows)
                     {
-                        toDelete.Add(row);
-                        comps.Remove(rowToCompetitor(row));
+                        if (!string.IsNullOrEmpty(row[_ID].ToString()) && comps.Where((c) => c.Id == row[_ID].ToString()).Count() == 0)
+                        {
+                            toDelete.Add(row);
+                            comps.Remove(rowToCompetitor(row));
+                        }
                     }
-                }
 
-                Application.Current.Dispatcher.Invoke(() =>
-                {
                     Array.ForEach(toDelete.ToArray(), r => r.Delete());
-                });
-            }
+                }
+            });
 
             RaisePropertyChangedEvent("Data");
         }
@@ -755,7 +755,7 @@ namespace TimeNetConnector.ViewModels
             {
                 Logging.Error("Competitor deletion failed: " + e.Message);
                 ShowPopup("Competitors deletion failed. Some competitors may already started.", PackIconKind.Update);
-                Application.Current.Dispatcher.Invoke(() => PopulateDataTable());
+                Application.Current.Dispatcher.BeginInvoke(new Action(() => PopulateDataTable()));
                 return false;
             }
         }
@@ -800,7 +800,7 @@ namespace TimeNetConnector.ViewModels
 
             foreach (KeyValuePair<string, string> data in c.UserData)
             {
-                if (!foundCompetitor.UserData.ContainsKey(data.Key) || (data.Value != null && !foundCompetitor.UserData[data.Key].Equals(data.Value)))
+                if (!foundCompetitor.UserData.ContainsKey(data.Key) || foundCompetitor.UserData[data.Key] != data.Value)
                 {
                     return true;
                 }
@@ -1187,7 +1187,7 @@ namespace TimeNetConnector.ViewModels
             {
                 if (r[_ID].ToString() == competitor.Id)
                 {
-                    r[_STARTNUMBER_LABEL] = competitor.StartNumber;
+                    r[_STARTNUMBER_LABEL] = competitor.StartNumber != null ? competitor.StartNumber : 0;
                     r[_ID] = competitor.Id;
                     foreach (DataColumn column in Data.Columns)
                     {
@@ -1216,6 +1216,7 @@ namespace TimeNetConnector.ViewModels
                 if (r[_ID].ToString() == competitor.Id)
                 {
                     r.Delete();
+                    break;
                 }
             }
 

@@ -236,22 +236,22 @@ namespace TimeNetConnector.ViewModels
         private void UpdateReceived(EntityReceivedArgs<SportEventDetailDto> args)
         {
             var sportEvent = args.Entity;
-            lock (_eventLock)
+            Application.Current.Dispatcher.Invoke(() =>
             {
-                for (var i = 0; i < Events.Count; i++)
+                lock (_eventLock)
                 {
-                    if (sportEvent.OwnerId == _userId && Events[i].Id == sportEvent.Id)
+                    for (var i = 0; i < Events.Count; i++)
                     {
-                        Application.Current.Dispatcher.Invoke(() =>
+                        if (sportEvent.OwnerId == _userId && Events[i].Id == sportEvent.Id)
                         {
                             Events.RemoveAt(i);
                             Events.Insert(i, sportEvent);
-                        });
-                        return;
-                    }
+                            return;
+                        }
 
+                    }
                 }
-            }
+            });
         }
 
         private void InitEvents()

@@ -415,16 +415,16 @@ namespace TimeNetConnector.ViewModels
             {
                 return true;
             }
-            if (fnameRequired && IsLabelSelectedAsHeader(_FNAME))
+            if (fnameRequired && !IsLabelSelectedAsHeader(_FNAME))
             {
-                return true;
+                return false;
             }
-            if (lnameRequired && IsLabelSelectedAsHeader(_LNAME))
+            if (lnameRequired && !IsLabelSelectedAsHeader(_LNAME))
             {
-                return true;
+                return false;
             }
 
-            return false;
+            return true;
         }
 
         private bool IsLabelRequired(string label)

@@ -65,6 +65,7 @@ namespace TimeNetConnector.ViewModels
                 _triggerHandler.ConnectionFailure -= TriggerConnectionFailure;
                 _triggerHandler.EntityReceived -= DeviceTriggerReceived;
                 _triggerHandler.MessageReceived -= MessageReceived;
+                _triggerHandler.Close();
             }
             
         }
