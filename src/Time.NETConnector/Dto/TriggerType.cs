@@ -4,10 +4,7 @@ namespace Time.NETConnector.Dto
     {
         CLEAR, DSQ, DNF, DNS, REGULAR
     }
-}
 
-namespace Time.NETConnector.Dto
-{
     public static class TriggerTypeMethods
     {
         public static string GetStringRepresentation(TriggerType type)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using Daldemex.TimingUC.Utils;
 using Time.NETConnector.Dto;
 using Time.NETConnector.Api.WS;
 using Time.NETConnector.Api.Stomp;
@@ -173,7 +174,7 @@ namespace Time.NETConnector.Logic
                     handleEventRanking(DtoHelper<EventRankingDto>.CreateDto(message.Body), NotificationTypeMethods.GetNotificationType(message.Body));
                     break;
                 default:
-                    Daldemex.TimingUC.Utils.Logging.Info("Entity: '" + entityType + "' not used for melrilor trigger handling.");
+                    Logging.Info("Entity: '" + entityType + "' not used for melrilor trigger handling.");
                     break;
             }
         }
@@ -228,7 +229,7 @@ namespace Time.NETConnector.Logic
                 case NotificationType.ENTITY_DELETE:
                     break;
                 default:
-                    Daldemex.TimingUC.Utils.Logging.Error(String.Format("Invalid notification type {0}", notificationType));
+                    Logging.Error(String.Format("Invalid notification type {0}", notificationType));
                     break;
             }
         }
@@ -265,13 +266,13 @@ namespace Time.NETConnector.Logic
                     case NotificationType.ENTITY_DELETE:
                         break;
                     default:
-                        Daldemex.TimingUC.Utils.Logging.Info(string.Format("Invalid notification type {0}", notificationType));
+                        Logging.Info(string.Format("Invalid notification type {0}", notificationType));
                         break;
                 }
             }
             catch (Exception e)
             {
-                Daldemex.TimingUC.Utils.Logging.Error("Could not handle RunEntity websocket push: " + e.GetType().Name + " - " + e.Message);
+                Logging.Error("Could not handle RunEntity websocket push: " + e.GetType().Name + " - " + e.Message);
             }
         }
 
@@ -347,13 +348,13 @@ namespace Time.NETConnector.Logic
                         handleRunDeletion(heatRunDto, run);
                         break;
                     default:
-                        Daldemex.TimingUC.Utils.Logging.Info(string.Format("Invalid notification type {0}", notificationType));
+                        Logging.Info(string.Format("Invalid notification type {0}", notificationType));
                         break;
                 }
             }
             catch (Exception e)
             {
-                Daldemex.TimingUC.Utils.Logging.Error("Could not handle HeatRunEntity websocket push: " + e.GetType().Name + " - " + e.Message);
+                Logging.Error("Could not handle HeatRunEntity websocket push: " + e.GetType().Name + " - " + e.Message);
             }
         }
 
@@ -388,10 +389,10 @@ namespace Time.NETConnector.Logic
          */
         private void reassignRun(HeatCycleDto.RunEntryDto currentRun, HeatRunDto heatRunDto)
         {
-            int oldStartNumber = (_event.Competitors.Where(c => c.Id.Equals(currentRun.CompetitorId)).Single().StartNumber).Value;
+            int oldStartNumber = _event.Competitors.Where(c => c.Id.Equals(currentRun.CompetitorId)).Single().StartNumber.Value;
             generateTriggers(currentRun.Data.Sections, oldStartNumber, TriggerType.CLEAR);
 
-            int newStartNumber = (_event.Competitors.Where(c => c.Id.Equals(heatRunDto.CompetitorId)).Single().StartNumber).Value;
+            int newStartNumber = _event.Competitors.Where(c => c.Id.Equals(heatRunDto.CompetitorId)).Single().StartNumber.Value;
             generateTriggers(heatRunDto, newStartNumber, TriggerType.REGULAR);
 
             updateEventRun(heatRunDto);
@@ -486,13 +487,13 @@ namespace Time.NETConnector.Logic
                     case NotificationType.ENTITY_DELETE:
                         break;
                     default:
-                        Daldemex.TimingUC.Utils.Logging.Info(string.Format("Invalid notification type {0}", notificationType));
+                        Logging.Info(string.Format("Invalid notification type {0}", notificationType));
                         break;
                 }
             }
             catch (Exception e)
             {
-                Daldemex.TimingUC.Utils.Logging.Error("Could not handle HeatEntity websocket push: " + e.GetType().Name + " - " + e.Message);
+                Logging.Error("Could not handle HeatEntity websocket push: " + e.GetType().Name + " - " + e.Message);
             }
         }
 

@@ -16,18 +16,15 @@ namespace Time.NETConnector.Logic
                 case Dto.Rounding.ROUND:
                     long roundingFactor = POWERS_OF_10[TIMESTAMP_DECIMAL_PLACES - precision];
                     runtime += roundingFactor / 2;
-                    long remainder1 = runtime % roundingFactor;
-                    return runtime - remainder1;
+                    return runtime - runtime % roundingFactor;
                 case Dto.Rounding.ROUND_UP:
                     long ceilFactor = POWERS_OF_10[TIMESTAMP_DECIMAL_PLACES - precision];
                     runtime += ceilFactor - 1;
-                    long remainder2 = runtime % ceilFactor;
-                    return runtime - remainder2;
+                    return runtime - runtime % ceilFactor;
                 case Dto.Rounding.CUT_OFF:
                 default:
                     long cutOffFactor = POWERS_OF_10[TIMESTAMP_DECIMAL_PLACES - precision];
-                    long remainder3 = runtime % cutOffFactor;
-                    return runtime - remainder3;
+                    return runtime - runtime % cutOffFactor;
             }
         }
     }

@@ -1,12 +1,14 @@
+using Daldemex.TimingUC.Utils;
+using Time.NETConnector.Dto;
 using static Time.NETConnector.Dto.TimingSetupDto;
 
 namespace TimeNetConnector.Util
 {
     public class TimingSetupMapper
     {
-        private Time.NETConnector.Dto.TimingSetupDto _timingSetup;
+        private TimingSetupDto _timingSetup;
 
-        public TimingSetupMapper(Time.NETConnector.Dto.TimingSetupDto timingSetup)
+        public TimingSetupMapper(TimingSetupDto timingSetup)
         {
             _timingSetup = timingSetup;
         }
@@ -23,7 +25,7 @@ namespace TimeNetConnector.Util
                     }
                 }
             }
-            Daldemex.TimingUC.Utils.Logging.Warn("No suitable tracksection for device: " + deviceId + " and timing channel: " + timingChannel + " found. Fallback to UNKNOWN.");
+            Logging.Warn("No suitable tracksection for device: " + deviceId + " and timing channel: " + timingChannel + " found. Fallback to UNKNOWN.");
             return "UNKNOWN";
         }
 
@@ -62,7 +64,7 @@ namespace TimeNetConnector.Util
                 case "INTERMEDIATE8":
                     return "C9";
                 default:
-                    Daldemex.TimingUC.Utils.Logging.Warn("Could not map timing channel: " + type + ". Fallback to UNKNOWN.");
+                    Logging.Warn("Could not map timing channel: " + type + ". Fallback to UNKNOWN.");
                     return "UNKNOWN";
             }
         }

@@ -8,7 +8,7 @@ namespace Daldemex.TimingUC.Utils
 {
     public class Logging
     {
-        private static Type _noType = new NoType().GetType();
+        private static Type _noType = typeof(NoType);
 
         private static Dictionary<Type, Logger> _classToLoggerMap = new Dictionary<Type, Logger>();
         private static NLog.Logger _instance = LogManager.GetLogger("Logging");

@@ -10,10 +10,10 @@ namespace Time.NETConnector.Api.WS
     public class GeneralHandler<T> : WebsocketHandler<T>
         where T : Dto.IDto
     {
-        public GeneralHandler(string topic, Regex responseMathRegex, bool dev, string endpoint = "/devices/websocket") : base(dev, endpoint, true)
+        public GeneralHandler(string topic, Regex responseMatchRegex, bool dev, string endpoint = "/devices/websocket") : base(dev, endpoint, true)
         {
             Topic = topic;
-            TopicRegex = responseMathRegex;
+            TopicRegex = responseMatchRegex;
         }
 
         protected override string Topic { get; set; }

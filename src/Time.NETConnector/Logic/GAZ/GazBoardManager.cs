@@ -46,16 +46,16 @@ namespace Time.NETConnector.Logic.GAZ
             _rounding = rounding;
         }
 
-        private bool CheckTimeoutMS(DateTime now, DateTime refernece)
+        private bool CheckTimeoutMS(DateTime now, DateTime reference)
         {
-            var diff = now - refernece;
+            var diff = now - reference;
             diff = diff.Duration();
             return diff.Milliseconds > 100;
         }
 
-        private bool CheckTimeoutS(DateTime now, DateTime refernece)
+        private bool CheckTimeoutS(DateTime now, DateTime reference)
         {
-            var diff = now - refernece;
+            var diff = now - reference;
             diff = diff.Duration();
             return diff.Seconds >= 1;
         }
@@ -74,79 +74,77 @@ namespace Time.NETConnector.Logic.GAZ
                         line.UpdateAddress((GazAddress)i);
                         long systemUtcTicks = DateTime.UtcNow.Ticks - _referenceTimeDiff;
 
-                        var gazBoardLine = line;
-
-                        if (gazBoardLine.FinishTimestamp100ns != 0 && !gazBoardLine.DisplayingFinish)
+                        if (line.FinishTimestamp100ns != 0 && !line.DisplayingFinish)
                         {
-                            var finishTime = new DateTime(gazBoardLine.FinishTimestamp100ns);
-                            gazBoardLine.LastTimeStamp = new DateTime(systemUtcTicks);
+                            var finishTime = new DateTime(line.FinishTimestamp100ns);
+                            line.LastTimeStamp = new DateTime(systemUtcTicks);
                             GazFormat gazformat = GetGAZFinishFormatByPrecision(_precision);
-                            var data = gazBoardLine.SetFinishTime(gazformat, finishTime);
-                            gazBoardLine.DisplayingFinish = true;
+                            var data = line.SetFinishTime(gazformat, finishTime);
+                            line.DisplayingFinish = true;
                             _serialCom.WriteBlocking(data);
                             break;
                         }
-                        if (gazBoardLine.DisplayingFinish)
+                        if (line.DisplayingFinish)
                         {
-                            if (HasDragTimePassed(gazBoardLine.LastTimeStamp.Ticks, systemUtcTicks, _FINISH_DRAG_TIME_s * 1000))
+                            if (HasDragTimePassed(line.LastTimeStamp.Ticks, systemUtcTicks, _FINISH_DRAG_TIME_s * 1000))
                             {
                                 HandleFinishedLine(line);
                                 break;
                             }
                         }
 
-                        if (gazBoardLine.TotalTimestamp100ns != 0 && !gazBoardLine.DisplayingTotal)
+                        if (line.TotalTimestamp100ns != 0 && !line.DisplayingTotal)
                         {
-                            var totalTime = new DateTime(gazBoardLine.TotalTimestamp100ns);
-                            gazBoardLine.LastTimeStamp = new DateTime(systemUtcTicks);
+                            var totalTime = new DateTime(line.TotalTimestamp100ns);
+                            line.LastTimeStamp = new DateTime(systemUtcTicks);
                             GazFormat gazformat = GetGAZFinishFormatByPrecision(_precision);
-                            var data = gazBoardLine.SetTotalTime(gazformat, totalTime);
-                            gazBoardLine.DisplayingTotal = true;
+                            var data = line.SetTotalTime(gazformat, totalTime);
+                            line.DisplayingTotal = true;
                             _serialCom.WriteBlocking(data);
                             break;
                         }
-                        if (gazBoardLine.DisplayingTotal)
+                        if (line.DisplayingTotal)
                         {
-                            if (HasDragTimePassed(gazBoardLine.LastTimeStamp.Ticks, systemUtcTicks, _FINISH_DRAG_TIME_s * 1000))
+                            if (HasDragTimePassed(line.LastTimeStamp.Ticks, systemUtcTicks, _FINISH_DRAG_TIME_s * 1000))
                             {
                                 HandleFinishedLine(line);
                                 break;
                             }
                         }
 
-                        if (gazBoardLine.IntermediateTimestamp100ns != 0 && !gazBoardLine.DisplayingIntermediate)
+                        if (line.IntermediateTimestamp100ns != 0 && !line.DisplayingIntermediate)
                         {
-                            var intermediateSplitTime = new DateTime(RuntimeProcessor.Process(gazBoardLine.IntermediateTimestamp100ns - gazBoardLine.StartTimestamp100ns, _precision, _rounding));
+                            var intermediateSplitTime = new DateTime(RuntimeProcessor.Process(line.IntermediateTimestamp100ns - line.StartTimestamp100ns, _precision, _rounding));
                             GazFormat gazformat = GetGAZFinishFormatByPrecision(_precision);
-                            var data = gazBoardLine.SetIntermediateTime(gazformat, intermediateSplitTime, gazBoardLine.IntermediateChannel);
-                            gazBoardLine.DisplayingIntermediate = true;
+                            var data = line.SetIntermediateTime(gazformat, intermediateSplitTime, line.IntermediateChannel);
+                            line.DisplayingIntermediate = true;
                             _serialCom.WriteBlocking(data);
                             break;
                         }
-                        if (gazBoardLine.DisplayingIntermediate)
+                        if (line.DisplayingIntermediate)
                         {
-                            if (HasDragTimePassed(DtoHelper<ServerTimeDto>.UnixTimestamp100NanosecondsToDateTime(gazBoardLine.IntermediateTimestamp100ns, 0).Ticks, systemUtcTicks, _INTERMEDIATE_DRAG_TIME_s * 1000))
+                            if (HasDragTimePassed(DtoHelper<ServerTimeDto>.UnixTimestamp100NanosecondsToDateTime(line.IntermediateTimestamp100ns, 0).Ticks, systemUtcTicks, _INTERMEDIATE_DRAG_TIME_s * 1000))
                             {
-                                gazBoardLine.DisplayingIntermediate = false;
-                                gazBoardLine.IntermediateTimestamp100ns = 0;
+                                line.DisplayingIntermediate = false;
+                                line.IntermediateTimestamp100ns = 0;
                                 break;
                             }
                         }
 
-                        if (!gazBoardLine.DisplayingFinish && !gazBoardLine.DisplayingIntermediate && !gazBoardLine.DisplayingTotal)
+                        if (!line.DisplayingFinish && !line.DisplayingIntermediate && !line.DisplayingTotal)
                         {
-                            var runningTime = new DateTime(systemUtcTicks - gazBoardLine.StartTimestamp100ns);
-                            var timeout = format == GazFormat.RunningTime_HHMMSSz ? CheckTimeoutMS(runningTime, gazBoardLine.LastTimeStamp) : CheckTimeoutS(runningTime, gazBoardLine.LastTimeStamp);
-                            if (gazBoardLine.LastTimeStamp.Ticks == 0 | timeout)
+                            var runningTime = new DateTime(systemUtcTicks - line.StartTimestamp100ns);
+                            var timeout = format == GazFormat.RunningTime_HHMMSSz ? CheckTimeoutMS(runningTime, line.LastTimeStamp) : CheckTimeoutS(runningTime, line.LastTimeStamp);
+                            if (line.LastTimeStamp.Ticks == 0 | timeout)
                             {
-                                gazBoardLine.LastTimeStamp = runningTime;
-                                var data = gazBoardLine.UpdateTime(format, runningTime);
+                                line.LastTimeStamp = runningTime;
+                                var data = line.UpdateTime(format, runningTime);
                                 _serialCom.WriteBlocking(data);
                             }
                         }
                     }
                 }
-                System.Threading.Thread.Sleep(5);
+                Thread.Sleep(5);
             }
         }
 
@@ -405,11 +403,11 @@ namespace Time.NETConnector.Logic.GAZ
 
         private GazAddress GetNextFreeAddress()
         {
-            foreach (var address in Enum.GetValues(typeof(GazAddress)))
+            foreach (GazAddress address in Enum.GetValues(typeof(GazAddress)))
             {
-                if (!_activeLines.Any(p => p.GetAddress() == (GazAddress)address))
+                if (!_activeLines.Any(p => p.GetAddress() == address))
                 {
-                    return (GazAddress)address;
+                    return address;
                 }
             }
             return GazAddress.None;

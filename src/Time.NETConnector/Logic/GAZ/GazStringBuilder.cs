@@ -55,8 +55,7 @@ namespace Time.NETConnector.Logic.GAZ
         public GazStringBuilder SetTime(GazFormat format, DateTime dateTime)
         {
             int addressOffset = _address == GazAddress.None ? 0 : 1;
-            int formatOffset = _DEFAULT_GAZ_TIME_INDEX;
-            _gazString[formatOffset] = ' ';
+            _gazString[_DEFAULT_GAZ_TIME_INDEX] = ' ';
             StringBuilder strFormat = new StringBuilder();
             switch (format)
             {
@@ -75,20 +74,20 @@ namespace Time.NETConnector.Logic.GAZ
                     strFormat.Append(GetBaseTimeFormat(dateTime)).Append(".f").Append("  ");
                     break;
                 case GazFormat.FinishTime_HHMMSSzh_Rank:
-                    strFormat.Append(GetBaseTimeFormat(dateTime)).Append(".ff").Append(" "); ;
+                    strFormat.Append(GetBaseTimeFormat(dateTime)).Append(".ff").Append(" ");
                     break;
                 case GazFormat.FinishTime_HHMMSSzht_Rank:
                 case GazFormat.FinishTime_NoRank:
                 case GazFormat.TotalTime_NoRank:
                 case GazFormat.Intermediate:
-                    strFormat.Append(GetBaseTimeFormat(dateTime)).Append(".fff").Append("  "); ;
+                    strFormat.Append(GetBaseTimeFormat(dateTime)).Append(".fff").Append("  ");
                     break;
             }
 
             string strTime = dateTime.ToString(strFormat.ToString());
             for (int i = 0; i < strTime.Length; i++)
             {
-                _gazString[formatOffset + addressOffset + i] = strTime[i];
+                _gazString[_DEFAULT_GAZ_TIME_INDEX + addressOffset + i] = strTime[i];
             }
             return this;
         }

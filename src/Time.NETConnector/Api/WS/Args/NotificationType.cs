@@ -4,10 +4,7 @@ namespace Time.NETConnector.Api.WS.Args
     {
         ENTITY_UPDATE, ENTITY_ADD, ENTITY_DELETE, BULK_ADD, BULK_DELETE, UNDEFINED
     }
-}
 
-namespace Time.NETConnector.Api.WS.Args
-{
     public static class NotificationTypeMethods
     {
         public static NotificationType GetNotificationType(string body)

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace Time.NETConnector.Dto.Ranking
