@@ -77,7 +77,7 @@ namespace TimeNetConnector.Communication
         {
             try
             {
-                var credentials = CredentialManager.RetrieveCreadentials();
+                var credentials = CredentialManager.RetrieveCredentials();
                 new LoginCommand(credentials.GetUsername(), credentials.GetPassword()).Execute(_api);
             }
             catch (NoStoredCredentialsException)

@@ -71,7 +71,7 @@ namespace TimeNetConnector.Util
         [DllImport("advapi32.dll")]
         private static extern void CredFree(IntPtr buffer);
 
-        public static Credentials RetrieveCreadentials()
+        public static Credentials RetrieveCredentials()
         {
             IntPtr pointer;
             if (!CredRead(_TARGET, _CRED_TYPE_GENERIC, 0, out pointer))

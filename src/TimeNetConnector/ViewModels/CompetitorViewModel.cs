@@ -61,11 +61,11 @@ namespace TimeNetConnector.ViewModels
         {
             get
             {
-                return _buttonsVisibillity;
+                return _buttonsVisibility;
             }
             set
             {
-                _buttonsVisibillity = value;
+                _buttonsVisibility = value;
                 RaisePropertyChangedEvent("ButtonsVisibility");
             }
         }
@@ -130,7 +130,7 @@ namespace TimeNetConnector.ViewModels
             }
         }
 
-        private Visibility _buttonsVisibillity;
+        private Visibility _buttonsVisibility;
         private Visibility _loadingVisibility;
 
         private bool _popupEnabled;
@@ -314,7 +314,7 @@ namespace TimeNetConnector.ViewModels
                         EventColumns.Add(field, field.Validation.Required);
                     }
 
-                    if (eventRegistraionFieldsChanged(dto))
+                    if (eventRegistrationFieldsChanged(dto))
                     {
                         InitializeDataTable();
                         if (_dataGrid.Columns.Count > 0)
@@ -359,7 +359,7 @@ namespace TimeNetConnector.ViewModels
             RaisePropertyChangedEvent("Data");
         }
 
-        private bool eventRegistraionFieldsChanged(SportEventDetailDto dto)
+        private bool eventRegistrationFieldsChanged(SportEventDetailDto dto)
         {
             IList<String> columns = new List<String>();
             columns.Add(_ID);
@@ -466,7 +466,7 @@ namespace TimeNetConnector.ViewModels
             foreach (KeyValuePair<RegistrationFieldDto, bool> column in EventColumns)
             {
                 _columns.Add(column.Key.Id);
-                DataColumn c = Data.Columns.Add((Data.Columns.Contains(column.Key.View[_LABEL]) ? column.Key.Id : column.Key.View[_LABEL]));
+                DataColumn c = Data.Columns.Add(Data.Columns.Contains(column.Key.View[_LABEL]) ? column.Key.Id : column.Key.View[_LABEL]);
                 c.Caption = column.Key.Id;
                 c.DataType = GetType(column.Key.Type);
             }
@@ -483,7 +483,7 @@ namespace TimeNetConnector.ViewModels
 
         private void loadedView(object obj)
         {
-            _dataGrid = (obj as DataGrid);
+            _dataGrid = obj as DataGrid;
             _dataGrid.Columns[0].Visibility = Visibility.Hidden;
             _dataGrid.CellEditEnding += cellEdit;
             _dataGrid.PreviewKeyDown += handleDelete;
@@ -491,7 +491,7 @@ namespace TimeNetConnector.ViewModels
 
         private void handleDelete(object sender, KeyEventArgs e)
         {
-            DataGrid dg = (sender as DataGrid);
+            DataGrid dg = sender as DataGrid;
             DataRowView row = dg.SelectedItem as DataRowView;
             if (e.Key == Key.Delete && (dg.SelectedItem is DataRowView) && !row.IsEdit && row.Row[_ID] != DBNull.Value)
             {
@@ -905,7 +905,7 @@ namespace TimeNetConnector.ViewModels
                 {
                     throw new FileNotFoundException();
                 }
-                using (System.IO.FileStream stream = System.IO.File.OpenRead(path))
+                using (FileStream stream = File.OpenRead(path))
                 {
                     package.Load(stream);
                 }
@@ -922,12 +922,12 @@ namespace TimeNetConnector.ViewModels
                         ExcelRange alternativeColumn = GetWholeColumn(worksheet, alternativeIndex);
                         for (int j = 1; j <= worksheet.Dimension.End.Row; j++)
                         {
-                            var currenAlternativeCell = alternativeColumn[j, alternativeIndex].Text;
+                            var currentAlternativeCell = alternativeColumn[j, alternativeIndex].Text;
                             var iocCell = iocColumn[j, iocIndex].Text;
                             var isoCell = isoColumn[j, isoIndex].Text;
-                            if (!string.IsNullOrEmpty(currenAlternativeCell) && !nationAlternatives.ContainsKey(currenAlternativeCell) && currenAlternativeCell != _ALTERNATIVE_COL + i)
+                            if (!string.IsNullOrEmpty(currentAlternativeCell) && !nationAlternatives.ContainsKey(currentAlternativeCell) && currentAlternativeCell != _ALTERNATIVE_COL + i)
                             {
-                                nationAlternatives.Add(currenAlternativeCell, iocCell);
+                                nationAlternatives.Add(currentAlternativeCell, iocCell);
                                 if (!nationAlternatives.ContainsKey(isoCell))
                                 {
                                     nationAlternatives.Add(isoCell, iocCell);
@@ -1124,8 +1124,7 @@ namespace TimeNetConnector.ViewModels
 
         private bool IsParseable(Type dataType, string value)
         {
-            string test = dataType.Name;
-            switch (test)
+            switch (dataType.Name)
             {
                 case ("DateTime"):
                 case ("String"):

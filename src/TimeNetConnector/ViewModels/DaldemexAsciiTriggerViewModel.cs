@@ -103,7 +103,7 @@ namespace TimeNetConnector.ViewModels
                 
             if(_triggerHandler == null)
             {
-                if (_event.State == State.GetName(typeof(State), State.LIVE) || _event.State == State.GetName(typeof(State), State.ACTIVE))
+                if (_event.State == State.LIVE.ToString() || _event.State == State.ACTIVE.ToString())
                 {
                     _triggerHandler = new TriggerHandler(this._dev, "/devices/websocket");
                     _triggerHandler.ConnectionEstablished += TriggerEstablished;

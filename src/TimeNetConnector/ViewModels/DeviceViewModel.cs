@@ -103,7 +103,7 @@ namespace TimeNetConnector.ViewModels
             var deviceList = GetDevicesOwnedBy(_currentUserId);
             if (deviceList == null)
             {
-                deviceList = Enumerable.ToList(new DeviceDto[0]);
+                deviceList = new List<DeviceDto>();
             }
             Devices = new ObservableCollection<DeviceDto>(deviceList.OrderBy(d => d.Id));
             Root = new ObservableCollection<CustomMenuItem>();
@@ -340,7 +340,7 @@ namespace TimeNetConnector.ViewModels
                 {
                     Text = "SystemTime: " + timing.SystemTime.ToString()
                 };
-                CustomMenuItem timeOffsetUTm = new CustomMenuItem
+                CustomMenuItem timeOffsetUtc = new CustomMenuItem
                 {
                     Text = "TimeOffsetUTC: " + timing.TimeOffsetUTC.ToString()
                 };
@@ -352,7 +352,7 @@ namespace TimeNetConnector.ViewModels
                 List<CustomMenuItem> timingInfoList = new List<CustomMenuItem>();
                 timingInfoList.Add(syncState);
                 timingInfoList.Add(systemTime);
-                timingInfoList.Add(timeOffsetUTm);
+                timingInfoList.Add(timeOffsetUtc);
                 timingInfoList.Add(syncDelta);
 
                 foreach (CustomMenuItem item in timingInfoList)
@@ -370,18 +370,18 @@ namespace TimeNetConnector.ViewModels
 
             if (channel != null)
             {
-                CustomMenuItem c0DeadTm = new CustomMenuItem
+                CustomMenuItem c0DeadTime = new CustomMenuItem
                 {
                     Text = "C0DeadTime_ms: " + channel.C0DeadTime_ms
                 };
-                CustomMenuItem c1DeadTm = new CustomMenuItem
+                CustomMenuItem c1DeadTime = new CustomMenuItem
                 {
                     Text = "C1DeadTime_ms: " + channel.C1DeadTime_ms
                 };
 
                 List<CustomMenuItem> channelInfoList = new List<CustomMenuItem>();
-                channelInfoList.Add(c0DeadTm);
-                channelInfoList.Add(c1DeadTm);
+                channelInfoList.Add(c0DeadTime);
+                channelInfoList.Add(c1DeadTime);
 
                 foreach (CustomMenuItem item in channelInfoList)
                 {
@@ -447,7 +447,7 @@ namespace TimeNetConnector.ViewModels
             {
                 return _invoker.Invoke(new GetDevicesOwnedByCommand(userId));
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 Logging.Warn("Failed to load devices. " + e.Message);
                 ShowPopup("Could not load devices.");

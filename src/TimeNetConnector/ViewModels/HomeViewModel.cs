@@ -288,10 +288,10 @@ namespace TimeNetConnector.ViewModels
             FirstPage = new BaseCommand(firstPageCommand);
             PageBefore = new BaseCommand(pageBeforeCommand);
             PageNext = new BaseCommand(pageNextCommand);
-            PageLast = new BaseCommand(pageLastcommand);
+            PageLast = new BaseCommand(pageLastCommand);
         }
 
-        private void pageLastcommand(object obj)
+        private void pageLastCommand(object obj)
         {
             try
             {

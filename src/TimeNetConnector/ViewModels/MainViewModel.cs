@@ -29,7 +29,7 @@ namespace TimeNetConnector.ViewModels
 {
     public class MainViewModel : BaseViewModel, INotificationHandler
     {
-        private static readonly string LOGIN_ERROR = "Invalid credentials";
+        private static readonly string _LOGIN_ERROR = "Invalid credentials";
 
         public static bool IsDev { get; set; }
 
@@ -71,10 +71,10 @@ namespace TimeNetConnector.ViewModels
         #endregion
 
         #region ViewModels
-        private BaseViewModel contentViewModel;
+        private BaseViewModel _contentViewModel;
         public BaseViewModel ContentViewModel
         {
-            get => contentViewModel;
+            get => _contentViewModel;
             set
             {
                 if (value != _serverTimeView)
@@ -82,7 +82,7 @@ namespace TimeNetConnector.ViewModels
                     _serverTimeView?.Close();
                     _serverTimeView = null;
                 }
-                contentViewModel = value;
+                _contentViewModel = value;
                 RaisePropertyChangedEvent("ContentViewModel");
             }
         }
@@ -240,7 +240,7 @@ namespace TimeNetConnector.ViewModels
 
         private void InitCommunicators()
         {
-            _tcpServer = new TcpCommunicator("127.0.0.1", 4448);
+            _tcpServer = new TcpCommunicator();
             new Thread(() =>
             {
                 _tcpServer.Start();
@@ -260,7 +260,7 @@ namespace TimeNetConnector.ViewModels
             ClearCOMPorts = new BaseCommand(ClearComPortsCommand);
             TestSystem = new BaseCommand(UseTestSystemCommand);
             StayLoggedIn = new BaseCommand(StayLoggedInCommand);
-            Update = new BaseCommand(SoftwarUpdateCommand);
+            Update = new BaseCommand(SoftwareUpdateCommand);
             ShowCompetitors = new BaseCommand(ShowCompetitorsCommand);
             ExcelImport = new BaseCommand(ExcelImportCommand);
             ServerTime = new BaseCommand(ServerTimeCommand);
@@ -340,7 +340,7 @@ namespace TimeNetConnector.ViewModels
             model.ViewSwitchRequested -= HandleViewSwitchRequest;
         }
 
-        private void SoftwarUpdateCommand(object obj)
+        private void SoftwareUpdateCommand(object obj)
         {
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
@@ -348,14 +348,14 @@ namespace TimeNetConnector.ViewModels
                 {
                     var result = new SoftwareUpdate.SoftwareUpdateService(new SoftwareUpdate.SoftwareUpdateServiceSettings(Settings.Default.ProductId))
                     {
-                        CurrentVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version
+                        CurrentVersion = Assembly.GetExecutingAssembly().GetName().Version
                     }.CheckForUpdatesAndShowDialog();
                     if (result.HasValue && result.Value)
                     {
                         _closeWindow();
                     }
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     Logging.Error("Manual software update failed - " + ex);
                 }
@@ -387,7 +387,7 @@ namespace TimeNetConnector.ViewModels
         {
             try
             {
-                var creds = CredentialManager.RetrieveCreadentials();
+                var creds = CredentialManager.RetrieveCredentials();
                 (ContentViewModel as LoginViewModel).StayLoggedIn = true;
                 ContentViewModel = null;
                 LoginAsync(creds.GetUsername(), creds.GetPassword());
@@ -401,12 +401,12 @@ namespace TimeNetConnector.ViewModels
         private void InitViewModels()
         {
             var loginView = new LoginViewModel(LoginCallbackCommand);
-            var _statusViewModel = new StatusBarViewModel(Assembly.GetExecutingAssembly().GetName().Version.ToString(), Visibility.Collapsed);
+            var statusViewModel = new StatusBarViewModel(Assembly.GetExecutingAssembly().GetName().Version.ToString(), Visibility.Collapsed);
             SoftwareUpdateEnabled = true;
             _views.AddOrUpdate(View.LOGIN, loginView, (key, oldValue) => loginView);
             ContentViewModel = loginView;
             (ContentViewModel as LoginViewModel).TestSystem = IsDev;
-            StatusViewModel = _statusViewModel;
+            StatusViewModel = statusViewModel;
         }
 
         private void LogoutCommand(object obj)
@@ -452,7 +452,7 @@ namespace TimeNetConnector.ViewModels
                 {
                     try
                     {
-                        userDetails = (UserDto)_restInvoker.Invoke<UserDto>(new LoginCommand(username, password));
+                        userDetails = _restInvoker.Invoke(new LoginCommand(username, password));
                     }
                     catch (BadCredentialsException)
                     {
@@ -525,7 +525,7 @@ namespace TimeNetConnector.ViewModels
             LoadingVisibility = Visibility.Hidden;
             PopupEnabled = false;
             Logging.Info("Failed login attempt.");
-            UpdateLoginError(LOGIN_ERROR, Visibility.Visible);
+            UpdateLoginError(_LOGIN_ERROR, Visibility.Visible);
         }
 
         private void ClearPopupMessage()
@@ -553,25 +553,25 @@ namespace TimeNetConnector.ViewModels
             Logging.Trace("Changed main content to home view");
             _views.AddOrUpdate(View.HOME, ContentViewModel, (key, oldValue) => ContentViewModel);
 
-            if (_views.TryRemove(View.TRIGGER, out var _oldTriggerView))
+            if (_views.TryRemove(View.TRIGGER, out var oldTriggerView))
             {
-                _oldTriggerView.Close();
+                oldTriggerView.Close();
             }
-            if (_views.TryRemove(View.ASCII_TRIGGER, out var _oldDaldemexView))
+            if (_views.TryRemove(View.ASCII_TRIGGER, out var oldDaldemexView))
             {
-                _oldDaldemexView.Close();
+                oldDaldemexView.Close();
             }
-            if (_views.TryRemove(View.COMPETITOR, out var _oldCompetitorView))
+            if (_views.TryRemove(View.COMPETITOR, out var oldCompetitorView))
             {
-                _oldCompetitorView.Close();
+                oldCompetitorView.Close();
             }
-            if (_views.TryRemove(View.COMPETITOR_IMPORT, out var _oldCompetitorImport))
+            if (_views.TryRemove(View.COMPETITOR_IMPORT, out var oldCompetitorImport))
             {
-                _oldCompetitorImport.Close();
+                oldCompetitorImport.Close();
             }
-            if (_views.TryRemove(View.SIMPLE_TRIGGER, out var _oldSimpleView))
+            if (_views.TryRemove(View.SIMPLE_TRIGGER, out var oldSimpleView))
             {
-                _oldSimpleView.Close();
+                oldSimpleView.Close();
             }
 
             if (homeView.Events == null || homeView.Events.Count == 0)

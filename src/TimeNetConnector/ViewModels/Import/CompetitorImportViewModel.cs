@@ -27,10 +27,10 @@ namespace TimeNetConnector.ViewModels
         private const string _LNAME_FNAME = "Lastname Firstname";
         private const string _FNAME_LNAME = "Firstname Lastname";
 
-        private readonly IDictionary<RegistrationFieldDto, bool> _EVENT_COLUMNS;
+        private readonly IDictionary<RegistrationFieldDto, bool> _eventColumns;
         public bool PopupEnabled { get => _popupEnabled; set { _popupEnabled = value; RaisePropertyChangedEvent(nameof(PopupEnabled)); } }
         public string PopupText { get => _popupText; set { _popupText = value; RaisePropertyChangedEvent(nameof(PopupText)); } }
-        public Visibility ButtonsVisibility { get => _buttonsVisibillity; set { _buttonsVisibillity = value; RaisePropertyChangedEvent(nameof(ButtonsVisibility)); } }
+        public Visibility ButtonsVisibility { get => _buttonsVisibility; set { _buttonsVisibility = value; RaisePropertyChangedEvent(nameof(ButtonsVisibility)); } }
         public Visibility LoadingVisibility { get => _loadingVisibility; set { _loadingVisibility = value; RaisePropertyChangedEvent(nameof(LoadingVisibility)); } }
         public PackIconKind PopupInfoIcon { get => _popupInfoIcon; set { _popupInfoIcon = value; RaisePropertyChangedEvent(nameof(PopupInfoIcon)); } }
         public ICommand Loaded { get; set; }
@@ -39,7 +39,7 @@ namespace TimeNetConnector.ViewModels
 
         private bool _popupEnabled;
         private string _popupText;
-        private Visibility _buttonsVisibillity;
+        private Visibility _buttonsVisibility;
         private Visibility _loadingVisibility;
         private PackIconKind _popupInfoIcon;
 
@@ -51,14 +51,14 @@ namespace TimeNetConnector.ViewModels
         private readonly ContextMenu _contextMenu;
         private Border _dialog;
         private TextBlock _textBlock;
-        private readonly TimeNetConnector.Util.INotificationHandler _notificationHandler;
+        private readonly INotificationHandler _notificationHandler;
 
         public event CompetitorsAdded OnCompetitorsAdded;
-        public CompetitorImportViewModel(IDictionary<RegistrationFieldDto, bool> columns, string filepath, TimeNetConnector.Util.INotificationHandler uiNotificationHandler)
+        public CompetitorImportViewModel(IDictionary<RegistrationFieldDto, bool> columns, string filepath, INotificationHandler uiNotificationHandler)
         {
             InitializeDialog();
             _contextMenu = new ContextMenu();
-            _EVENT_COLUMNS = columns;
+            _eventColumns = columns;
             _competitors = new List<CompetitorDto>();
 
             Loaded = new BaseCommand(LoadedCommand);
@@ -70,10 +70,10 @@ namespace TimeNetConnector.ViewModels
 
         public override void EventChanged(SportEventDetailDto dto)
         {
-            _EVENT_COLUMNS.Clear();
+            _eventColumns.Clear();
             foreach (var column in dto.CompetitorData.Data)
             {
-                _EVENT_COLUMNS.Add(column, column.Validation.Required);
+                _eventColumns.Add(column, column.Validation.Required);
             }
             RemoveInvalidColumnHeadings();
             Application.Current.Dispatcher.Invoke(() =>
@@ -87,7 +87,7 @@ namespace TimeNetConnector.ViewModels
             for (int i = 1; i < Data.Columns.Count; i++)
             {
                 bool match = false;
-                foreach (var field in _EVENT_COLUMNS)
+                foreach (var field in _eventColumns)
                 {
                     if (field.Key.View[_LABEL] == (string)Data.Rows[0][i])
                     {
@@ -106,7 +106,7 @@ namespace TimeNetConnector.ViewModels
         {
             _contextMenu.Items.Clear();
             MenuItem unassigned = new MenuItem() { Header = "Unassigned" };
-            unassigned.Click += Unassigne;
+            unassigned.Click += Unassign;
 
             MenuItem lnameFname = new MenuItem() { Header = _LNAME_FNAME };
             lnameFname.Click += MoveColumnHeading;
@@ -118,7 +118,7 @@ namespace TimeNetConnector.ViewModels
             _contextMenu.Items.Add(lnameFname);
             _contextMenu.Items.Add(fnameLname);
 
-            foreach (var col in _EVENT_COLUMNS)
+            foreach (var col in _eventColumns)
             {
                 MenuItem item = new MenuItem() { Header = col.Key.View[_LABEL] };
                 item.Click += MoveColumnHeading;
@@ -138,7 +138,7 @@ namespace TimeNetConnector.ViewModels
 
         private void InitializeDatatable()
         {
-            List<string> previousImportHeadings = TimeNetConnector.Util.RegistryHelper.LoadRegistryListValue(TimeNetConnector.Util.RegistryHelper._REGISTRY_KEY, TimeNetConnector.Util.RegistryHelper._COL_MAPPING_REGISTRY_VALUE);
+            List<string> previousImportHeadings = RegistryHelper.LoadRegistryListValue(RegistryHelper._REGISTRY_KEY, RegistryHelper._COL_MAPPING_REGISTRY_VALUE);
             RemoveInvalidHeadings(previousImportHeadings);
 
             if (_path.EndsWith(".xls"))
@@ -187,7 +187,7 @@ namespace TimeNetConnector.ViewModels
                 }
 
                 Data = Data.Rows.Cast<DataRow>()
-                      .Where(row => !row.ItemArray.All(field => field is System.DBNull || string.Compare((field as string).Trim(), string.Empty) == 0))
+                      .Where(row => !row.ItemArray.All(field => field is DBNull || string.Compare((field as string).Trim(), string.Empty) == 0))
                       .CopyToDataTable();
             }
             catch (Exception e)
@@ -201,7 +201,7 @@ namespace TimeNetConnector.ViewModels
         private void PopulateEventHeader(DataRow row, ExcelWorksheet ws)
         {
             List<string> headings = new List<string>();
-            foreach (var item in _EVENT_COLUMNS)
+            foreach (var item in _eventColumns)
             {
                 headings.Add(item.Key.View[_LABEL]);
             }
@@ -210,7 +210,7 @@ namespace TimeNetConnector.ViewModels
 
         private void PopulateStoredHeaders(List<string> headings, DataRow row, ExcelWorksheet ws)
         {
-            RemoveAmbigiousHeaders(headings);
+            RemoveAmbiguousHeaders(headings);
             var previousHeadings = headings.GetEnumerator();
             var headers = ws.Cells[1, 1, 1, ws.Dimension.End.Column];
             for (var i = 1; i <= ws.Dimension.End.Column; i++)
@@ -228,7 +228,7 @@ namespace TimeNetConnector.ViewModels
             }
         }
 
-        private void RemoveAmbigiousHeaders(List<string> headings)
+        private void RemoveAmbiguousHeaders(List<string> headings)
         {
             bool fnameSet = false;
             bool lnameSet = false;
@@ -257,7 +257,7 @@ namespace TimeNetConnector.ViewModels
 
         private bool IsValidHeading(string text)
         {
-            foreach (var column in _EVENT_COLUMNS)
+            foreach (var column in _eventColumns)
             {
                 if (column.Key.View[_LABEL] == text || text == _LNAME_FNAME || text == _FNAME_LNAME)
                 {
@@ -275,7 +275,7 @@ namespace TimeNetConnector.ViewModels
             foreach (var heading in headings)
             {
                 bool valid = heading == _LNAME_FNAME || heading == _FNAME_LNAME;
-                foreach (var field in _EVENT_COLUMNS)
+                foreach (var field in _eventColumns)
                 {
                     if (field.Key.View[_LABEL] == heading || heading == string.Empty)
                     {
@@ -300,9 +300,9 @@ namespace TimeNetConnector.ViewModels
         {
              await Task.Run(() =>
             {
-                if (!CheckRequireddFields())
+                if (!CheckRequiredFields())
                 {
-                    var requiredFields = _EVENT_COLUMNS.Where(e => e.Value).Select(x => x.Key.View[_LABEL]);
+                    var requiredFields = _eventColumns.Where(e => e.Value).Select(x => x.Key.View[_LABEL]);
                     _notificationHandler.Notify("Please assign all required fields to import your data. The required fields are marked red in the context menu: " + String.Join(", ", requiredFields));
                     return;
                 }
@@ -336,12 +336,12 @@ namespace TimeNetConnector.ViewModels
                                 string[] names = entry.ToString().TrimStart().Split();
                                 if (names.Length == 1)
                                 {
-                                    comp.UserData.Add(_EVENT_COLUMNS.Where(e => e.Key.View[_LABEL] == _LNAME).FirstOrDefault().Key.Id, names[0]);
+                                    comp.UserData.Add(_eventColumns.Where(e => e.Key.View[_LABEL] == _LNAME).FirstOrDefault().Key.Id, names[0]);
                                 }
                                 else
                                 {
-                                    comp.UserData.Add(_EVENT_COLUMNS.Where(e => e.Key.View[_LABEL] == _LNAME).FirstOrDefault().Key.Id, names[0]);
-                                    comp.UserData.Add(_EVENT_COLUMNS.Where(e => e.Key.View[_LABEL] == _FNAME).FirstOrDefault().Key.Id, entry.ToString().Substring(names[0].Length).TrimStart());
+                                    comp.UserData.Add(_eventColumns.Where(e => e.Key.View[_LABEL] == _LNAME).FirstOrDefault().Key.Id, names[0]);
+                                    comp.UserData.Add(_eventColumns.Where(e => e.Key.View[_LABEL] == _FNAME).FirstOrDefault().Key.Id, entry.ToString().Substring(names[0].Length).TrimStart());
                                 }
                             }
                             else if (column == _FNAME_LNAME)
@@ -349,18 +349,18 @@ namespace TimeNetConnector.ViewModels
                                 string[] names = entry.ToString().TrimStart().Split();
                                 if (names.Length == 1)
                                 {
-                                    comp.UserData.Add(_EVENT_COLUMNS.Where(e => e.Key.View[_LABEL] == _FNAME).FirstOrDefault().Key.Id, names[0]);
+                                    comp.UserData.Add(_eventColumns.Where(e => e.Key.View[_LABEL] == _FNAME).FirstOrDefault().Key.Id, names[0]);
                                 }
                                 else
                                 {
-                                    comp.UserData.Add(_EVENT_COLUMNS.Where(e => e.Key.View[_LABEL] == _FNAME).FirstOrDefault().Key.Id, names[0]);
-                                    comp.UserData.Add(_EVENT_COLUMNS.Where(e => e.Key.View[_LABEL] == _LNAME).FirstOrDefault().Key.Id, entry.ToString().Substring(names[0].Length).TrimStart());
+                                    comp.UserData.Add(_eventColumns.Where(e => e.Key.View[_LABEL] == _FNAME).FirstOrDefault().Key.Id, names[0]);
+                                    comp.UserData.Add(_eventColumns.Where(e => e.Key.View[_LABEL] == _LNAME).FirstOrDefault().Key.Id, entry.ToString().Substring(names[0].Length).TrimStart());
                                 }
 
                             }
                             else if (!string.IsNullOrEmpty(column))
                             {
-                                comp.UserData.Add(_EVENT_COLUMNS.Where(e => e.Key.View[_LABEL] == column).FirstOrDefault().Key.Id, entry?.ToString());
+                                comp.UserData.Add(_eventColumns.Where(e => e.Key.View[_LABEL] == column).FirstOrDefault().Key.Id, entry?.ToString());
                             }
                         }
                         _competitors.Add(comp);
@@ -382,14 +382,14 @@ namespace TimeNetConnector.ViewModels
                         headersToSave.Add(item as string);
                     }
                 }
-                TimeNetConnector.Util.RegistryHelper.SaveRegistryValue(TimeNetConnector.Util.RegistryHelper._REGISTRY_KEY, TimeNetConnector.Util.RegistryHelper._COL_MAPPING_REGISTRY_VALUE, headersToSave);
+                RegistryHelper.SaveRegistryValue(RegistryHelper._REGISTRY_KEY, RegistryHelper._COL_MAPPING_REGISTRY_VALUE, headersToSave);
                 this.OnViewSwitchRequested(View.COMPETITOR_IMPORT, View.COMPETITOR);
             });
         }
 
-        private bool CheckRequireddFields()
+        private bool CheckRequiredFields()
         {
-            var requiredFields = _EVENT_COLUMNS.Where(e => e.Value && e.Key.View[_LABEL] != _FNAME && e.Key.View[_LABEL] != _LNAME);
+            var requiredFields = _eventColumns.Where(e => e.Value && e.Key.View[_LABEL] != _FNAME && e.Key.View[_LABEL] != _LNAME);
             var count = 0;
             if (Data == null || Data.Rows.Count == 0) { return false; }
 
@@ -429,7 +429,7 @@ namespace TimeNetConnector.ViewModels
 
         private bool IsLabelRequired(string label)
         {
-            return _EVENT_COLUMNS.Any(e => e.Value && e.Key.View[_LABEL] == label);
+            return _eventColumns.Any(e => e.Value && e.Key.View[_LABEL] == label);
         }
 
         private bool IsLabelSelectedAsHeader(string label)
@@ -494,7 +494,7 @@ namespace TimeNetConnector.ViewModels
             }
         }
 
-        private void Unassigne(object sender, RoutedEventArgs e)
+        private void Unassign(object sender, RoutedEventArgs e)
         {
             if (_grid.CurrentColumn != null)
             {
@@ -504,7 +504,7 @@ namespace TimeNetConnector.ViewModels
 
         private void MoveColumnHeading(object sender, RoutedEventArgs e)
         {
-            var name = ((string)(sender as MenuItem).Header);
+            var name = (string)(sender as MenuItem).Header;
             var col = _grid.CurrentColumn;
             
             if (col != null)

@@ -1,5 +1,3 @@
-using TimeNetConnector.ViewModels;
-
 namespace TimeNetConnector.ViewModels
 {
     public delegate void SnackBarMessageHandler(string message);

@@ -14,7 +14,7 @@ namespace Time.NETConnector.Api.Rest.RestCommands
         private static readonly string _GET_ALL_MAX_END = "maxEnd";
         private static readonly string _GET_ALL_SEARCH = "search";
 
-        private string _owenerId;
+        private string _ownerId;
 
         private int _limit = 0;
         private int _offset = 0;
@@ -23,7 +23,7 @@ namespace Time.NETConnector.Api.Rest.RestCommands
 
         public GetEventsByOwnerCommand(string ownerId, int limit = 10, int offset = 0, int maxEnd = 0, string search = "")
         {
-            _owenerId = ownerId;
+            _ownerId = ownerId;
             _limit = limit;
             _offset = offset;
             _maxEnd = maxEnd;
@@ -38,7 +38,7 @@ namespace Time.NETConnector.Api.Rest.RestCommands
         public IList<SportEventDto> Execute(Mt1RestApiController api)
         {
             RestRequest request = new RestRequest(_API_EVENTS_BY_OWNER);
-            request.AddParameter("id", _owenerId, ParameterType.UrlSegment);
+            request.AddParameter("id", _ownerId, ParameterType.UrlSegment);
 
             request.AddParameter(_GET_ALL_LIMIT, _limit);
             request.AddParameter(_GET_ALL_OFFSET, _offset);

@@ -50,8 +50,7 @@ namespace Time.NETConnector.Api.Rest.RestCommands
 
             request.AddJsonBody(_dtos);
             
-            var data = api.Execute<List<List<HeatRunDto>>>(request).Data?.FirstOrDefault();
-            return data;
+            return api.Execute<List<List<HeatRunDto>>>(request).Data?.FirstOrDefault();
         }
     }
 }

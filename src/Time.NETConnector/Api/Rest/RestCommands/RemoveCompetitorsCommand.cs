@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using RestSharp;
 using Time.NETConnector.Api.Rest.RestCommands.Deployment;
 using Time.NETConnector.Dto;
 
 namespace Time.NETConnector.Api.Rest.RestCommands
 {
-    public class RemoveCompetitorsCommand : IRestCommand<System.Tuple<bool ,List<string>>>
+    public class RemoveCompetitorsCommand : IRestCommand<Tuple<bool, List<string>>>
     {
         private static readonly string _API_REMOVE_COMPETITORS = "/melrilor/api/events/{eventId}/competitors/";
 
@@ -31,17 +32,15 @@ namespace Time.NETConnector.Api.Rest.RestCommands
             request.AddParameter("eventId", _eventId, ParameterType.UrlSegment);
             request.AddJsonBody(_competitorIds);
 
-            ResponseDto < List<string> > data = api.Execute<List<string>>(request);
+            ResponseDto<List<string>> data = api.Execute<List<string>>(request);
             Response.Status substatuscode = Response.GetStatus(data.Status);
 
-            Tuple<bool, List<string>> ret = new Tuple<bool, List<string>>(substatuscode == Response.Status.OK, data.Data);
-
-            return ret;
+            return new Tuple<bool, List<string>>(substatuscode == Response.Status.OK, data.Data);
         }
 
-        public System.Threading.Tasks.Task<Tuple<bool, List<string>>> ExecuteAsync(Mt1RestApiController api)
+        public Task<Tuple<bool, List<string>>> ExecuteAsync(Mt1RestApiController api)
         {
-            return System.Threading.Tasks.Task.Run(() => Execute(api));
+            return Task.Run(() => Execute(api));
         }
     }
 }

@@ -22,13 +22,13 @@ namespace Time.NETConnector.Api.Rest.RestCommands
         /// <param name="eventId">The ID of the event the competitor belongs to.</param>
         /// <param name="competitorId">The ID of the competitor to be updated</param>
         /// <param name="startNumber">The start number of the competitor, nullable.</param>
-        /// <param name="userDate">The optional user data of the competitor. Will be stored if not null.</param>
-        public UpdateCompetitorCommand(string eventId, string competitorId, int? startNumber, IDictionary<String, String> userDate)
+        /// <param name="userData">The optional user data of the competitor. Will be stored if not null.</param>
+        public UpdateCompetitorCommand(string eventId, string competitorId, int? startNumber, IDictionary<String, String> userData)
         {
             _eventId = eventId;
             _competitorId = competitorId;
             _startNumber = startNumber;
-            _userData = userDate;
+            _userData = userData;
         }
 
         public Task<CompetitorDto> ExecuteAsync(Mt1RestApiController api)

@@ -8,7 +8,7 @@ namespace Time.NETConnector.Api.Rest.RestCommands.Deployment
 {
     public class GetDeviceCommand : IRestCommand<DeviceDto>
     {
-        private static readonly string _API_DEPLOMYENT_DEVICE = "/devices/{id}";
+        private static readonly string _API_DEPLOYMENT_DEVICE = "/devices/{id}";
 
         private string _deviceId;
 
@@ -24,7 +24,7 @@ namespace Time.NETConnector.Api.Rest.RestCommands.Deployment
 
         public DeviceDto Execute(Mt1RestApiController api)
         {
-            RestRequest request = new RestRequest(_API_DEPLOMYENT_DEVICE);
+            RestRequest request = new RestRequest(_API_DEPLOYMENT_DEVICE);
             // Add required path param
             request.AddParameter("id", _deviceId, ParameterType.UrlSegment);
             var result = api.Execute<List<DeviceDto>>(request).Data;
