@@ -25,8 +25,6 @@ namespace Time.NETConnector.Logic
     public class Mt1TriggerHandler
     {
 
-        private const String _ENTITY_TYPE = "entityType";
-
         private const String _NOT_CANCELLED = "UNDEFINED";
 
         private SportEventDetailDto _event;
@@ -128,7 +126,7 @@ namespace Time.NETConnector.Logic
             {
                 return;
             }
-            String entityType = JObject.Parse(args.Message.Body)[_ENTITY_TYPE].ToString();
+            String entityType = JObject.Parse(args.Message.Body)[DtoHelper<IDto>._ENTITY_TYPE].ToString();
             switch (entityType)
             {
                 case "HeatDto":

@@ -41,7 +41,6 @@ namespace TimeNetConnector.ViewModels
 
         private Action<string, bool> _eventCallback;
         private readonly object _eventLock = new object();
-        private const string _COM_PORT_REGISTRY = "SOFTWARE\\DALDEMEX-TIMING\\Time.NET_Connector";
         private const string _COM_PORT_REGISTRY_VALUE = "COM_PORT";
         private const string _GAZ_COM_PORT_REGISTRY_VALUE = "GAZ_COM_PORT";
 
@@ -95,9 +94,9 @@ namespace TimeNetConnector.ViewModels
                 _selectedComPort = value;
                 RaisePropertyChangedEvent("SelectedCOMPort");
                 if (_selectedComPort == _COM_PORT_SELECT)
-                    RegistryHelper.SaveRegistryValue(_COM_PORT_REGISTRY, _COM_PORT_REGISTRY_VALUE, string.Empty);
+                    RegistryHelper.SaveRegistryValue(RegistryHelper._REGISTRY_KEY, _COM_PORT_REGISTRY_VALUE, string.Empty);
                 else
-                    RegistryHelper.SaveRegistryValue(_COM_PORT_REGISTRY, _COM_PORT_REGISTRY_VALUE, _selectedComPort);
+                    RegistryHelper.SaveRegistryValue(RegistryHelper._REGISTRY_KEY, _COM_PORT_REGISTRY_VALUE, _selectedComPort);
             }
         }
 
@@ -125,9 +124,9 @@ namespace TimeNetConnector.ViewModels
                 _selectedGAZComPort = value;
                 RaisePropertyChangedEvent("SelectedGAZCOMPort");
                 if (_selectedGAZComPort == _COM_PORT_SELECT)
-                    RegistryHelper.SaveRegistryValue(_COM_PORT_REGISTRY, _GAZ_COM_PORT_REGISTRY_VALUE, string.Empty);
+                    RegistryHelper.SaveRegistryValue(RegistryHelper._REGISTRY_KEY, _GAZ_COM_PORT_REGISTRY_VALUE, string.Empty);
                 else
-                    RegistryHelper.SaveRegistryValue(_COM_PORT_REGISTRY, _GAZ_COM_PORT_REGISTRY_VALUE, _selectedGAZComPort);
+                    RegistryHelper.SaveRegistryValue(RegistryHelper._REGISTRY_KEY, _GAZ_COM_PORT_REGISTRY_VALUE, _selectedGAZComPort);
             }
         }
 
@@ -403,8 +402,8 @@ namespace TimeNetConnector.ViewModels
         {
             RefreshCOMPorts();
 
-            var selectedCOMPort = RegistryHelper.LoadRegistryValue(_COM_PORT_REGISTRY, _COM_PORT_REGISTRY_VALUE);
-            var selectedGAZCOMPort = RegistryHelper.LoadRegistryValue(_COM_PORT_REGISTRY, _GAZ_COM_PORT_REGISTRY_VALUE);
+            var selectedCOMPort = RegistryHelper.LoadRegistryValue(RegistryHelper._REGISTRY_KEY, _COM_PORT_REGISTRY_VALUE);
+            var selectedGAZCOMPort = RegistryHelper.LoadRegistryValue(RegistryHelper._REGISTRY_KEY, _GAZ_COM_PORT_REGISTRY_VALUE);
             SelectedCOMPort = string.IsNullOrEmpty(selectedCOMPort) ? _COM_PORT_SELECT : selectedCOMPort;
             SelectedGAZCOMPort = string.IsNullOrEmpty(selectedGAZCOMPort) ? _COM_PORT_SELECT : selectedGAZCOMPort;
         }
