@@ -20,9 +20,9 @@ namespace TimeNetConnector.ViewModels
         public String LoginErrorMessage { get { return _loginErrorMessage; } set { _loginErrorMessage = value; RaisePropertyChangedEvent("LoginErrorMessage"); } }
         public Visibility LoginErrorVisibility { get { return _loginErrorVisibility; } set { _loginErrorVisibility = value; RaisePropertyChangedEvent("LoginErrorVisibility"); } }
         public bool ButtonEnabled { get { return _buttonEnable; } set { _buttonEnable = value; RaisePropertyChangedEvent("ButtonEnabled"); } }
-        public bool _stayLoggedIn;
+        private bool _stayLoggedIn;
         public bool StayLoggedIn { get { return _stayLoggedIn; } set { _stayLoggedIn = value; RaisePropertyChangedEvent("StayLoggedIn"); } }
-        public bool _useTestSystem;
+        private bool _useTestSystem;
         public bool TestSystem { get { return _useTestSystem; } set { _useTestSystem = value; RaisePropertyChangedEvent("TestSystem"); } }
         #endregion
 

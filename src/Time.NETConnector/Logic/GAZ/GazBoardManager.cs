@@ -13,8 +13,8 @@ namespace Time.NETConnector.Logic.GAZ
     {
         private const int _MAX_ACTIVE_LINES = 10;
         private readonly object _linesLock = new object();
-        private readonly int _FINISH_DRAG_TIME_s;
-        private readonly int _INTERMEDIATE_DRAG_TIME_s;
+        private readonly int _finishDragTime_s;
+        private readonly int _intermediateDragTime_s;
         private readonly long _referenceTimeDiff;
         private readonly int _scoreboardCount;
         private List<GazBoardLine> _activeLines;
@@ -32,8 +32,8 @@ namespace Time.NETConnector.Logic.GAZ
             _referenceTimeDiff = referenceTimeDiff;
             _rounding = rounding;
             _precision = precision;
-            _FINISH_DRAG_TIME_s = standingFinishTime_s;
-            _INTERMEDIATE_DRAG_TIME_s = standingIntermediateTime_s;
+            _finishDragTime_s = standingFinishTime_s;
+            _intermediateDragTime_s = standingIntermediateTime_s;
             _tokenSource = new CancellationTokenSource();
             var ct = _tokenSource.Token;
             Task.Run(() => StartSerialGazTask(ct), ct);
@@ -86,7 +86,7 @@ namespace Time.NETConnector.Logic.GAZ
                         }
                         if (line.DisplayingFinish)
                         {
-                            if (HasDragTimePassed(line.LastTimeStamp.Ticks, systemUtcTicks, _FINISH_DRAG_TIME_s * 1000))
+                            if (HasDragTimePassed(line.LastTimeStamp.Ticks, systemUtcTicks, _finishDragTime_s * 1000))
                             {
                                 HandleFinishedLine(line);
                                 break;
@@ -105,7 +105,7 @@ namespace Time.NETConnector.Logic.GAZ
                         }
                         if (line.DisplayingTotal)
                         {
-                            if (HasDragTimePassed(line.LastTimeStamp.Ticks, systemUtcTicks, _FINISH_DRAG_TIME_s * 1000))
+                            if (HasDragTimePassed(line.LastTimeStamp.Ticks, systemUtcTicks, _finishDragTime_s * 1000))
                             {
                                 HandleFinishedLine(line);
                                 break;
@@ -123,7 +123,7 @@ namespace Time.NETConnector.Logic.GAZ
                         }
                         if (line.DisplayingIntermediate)
                         {
-                            if (HasDragTimePassed(DtoHelper<ServerTimeDto>.UnixTimestamp100NanosecondsToDateTime(line.IntermediateTimestamp100ns, 0).Ticks, systemUtcTicks, _INTERMEDIATE_DRAG_TIME_s * 1000))
+                            if (HasDragTimePassed(DtoHelper<ServerTimeDto>.UnixTimestamp100NanosecondsToDateTime(line.IntermediateTimestamp100ns, 0).Ticks, systemUtcTicks, _intermediateDragTime_s * 1000))
                             {
                                 line.DisplayingIntermediate = false;
                                 line.IntermediateTimestamp100ns = 0;
