@@ -320,29 +320,15 @@ namespace TimeNetConnector.ViewModels
                         if (_dataGrid.Columns.Count > 0)
                             _dataGrid.Columns[0].Visibility = Visibility.Hidden;
                     }
-                }
-            });
 
-            IList<CompetitorDto> comps = dto.Competitors;
-
-            Application.Current.Dispatcher.Invoke(() =>
-            {
-                lock (_dataLock)
-                {
+                    IList<CompetitorDto> comps = dto.Competitors;
                     foreach (CompetitorDto c in comps)
                     {
                         updateCompetitor(c);
                     }
                     Data.DefaultView.Sort = _STARTNUMBER_LABEL;
-                }
-            });
 
-            ISet<DataRow> toDelete = new HashSet<DataRow>();
-
-            Application.Current.Dispatcher.Invoke(() =>
-            {
-                lock (_dataLock)
-                {
+                    ISet<DataRow> toDelete = new HashSet<DataRow>();
                     foreach (DataRow row in Data.Rows)
                     {
                         if (!string.IsNullOrEmpty(row[_ID].ToString()) && comps.Where((c) => c.Id == row[_ID].ToString()).Count() == 0)

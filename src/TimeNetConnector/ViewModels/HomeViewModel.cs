@@ -235,13 +235,17 @@ namespace TimeNetConnector.ViewModels
         private void UpdateReceived(EntityReceivedArgs<SportEventDetailDto> args)
         {
             var sportEvent = args.Entity;
+            if (sportEvent.OwnerId != _userId)
+            {
+                return;
+            }
             Application.Current.Dispatcher.Invoke(() =>
             {
                 lock (_eventLock)
                 {
                     for (var i = 0; i < Events.Count; i++)
                     {
-                        if (sportEvent.OwnerId == _userId && Events[i].Id == sportEvent.Id)
+                        if (Events[i].Id == sportEvent.Id)
                         {
                             Events.RemoveAt(i);
                             Events.Insert(i, sportEvent);
