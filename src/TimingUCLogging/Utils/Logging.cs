@@ -15,7 +15,20 @@ namespace Daldemex.TimingUC.Utils
        
         public static NLog.Logger Instance(Type cls)
         {
-            return _instance;
+            if (cls == _noType)
+            {
+                return _instance;
+            }
+            lock (_classToLoggerMap)
+            {
+                Logger logger;
+                if (!_classToLoggerMap.TryGetValue(cls, out logger))
+                {
+                    logger = LogManager.GetLogger(cls.FullName);
+                    _classToLoggerMap[cls] = logger;
+                }
+                return logger;
+            }
         }
         public static bool InstallLoggingConfiguration()
         {
