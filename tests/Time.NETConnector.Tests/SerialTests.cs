@@ -77,9 +77,9 @@ namespace Time.NETConnector.Tests
             using (PtyPair pty = new PtyPair())
             {
                 SerialCommunicator communicator = new SerialCommunicator(pty.Port);
-                Task loop = Task.Run(() => communicator.Start());
-                SpinWait.SpinUntil(() => communicator.IsRunning(), 2000);
+                // a line written before the loop starts is sent too
                 communicator.Write("first\r");
+                Task loop = Task.Run(() => communicator.Start());
                 communicator.Write("second\r");
                 Assert.Equal("first", pty.ReadLine(l => true));
                 Assert.Equal("second", pty.ReadLine(l => true));
@@ -88,6 +88,26 @@ namespace Time.NETConnector.Tests
                 Assert.True(loop.Wait(2000));
                 Assert.False(communicator.IsOpen());
             }
+        }
+
+        [Fact]
+        public void SerialCommunicatorStoppedBeforeItsLoopStartsOrFailingToWriteEndsNotRunning()
+        {
+            using (PtyPair pty = new PtyPair())
+            {
+                SerialCommunicator stopped = new SerialCommunicator(pty.Port);
+                stopped.Stop();
+                Assert.True(Task.Run(() => stopped.Start()).Wait(2000));
+                Assert.False(stopped.IsRunning());
+            }
+
+            PtyPair gone = new PtyPair();
+            SerialCommunicator communicator = new SerialCommunicator(gone.Port);
+            Task loop = Task.Run(() => communicator.Start());
+            gone.Dispose();
+            communicator.Write("lost\r");
+            Assert.True(loop.Wait(2000));
+            Assert.False(communicator.IsRunning());
         }
 
         [Fact]

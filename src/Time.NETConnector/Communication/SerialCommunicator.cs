@@ -44,9 +44,6 @@ namespace Time.NETConnector.Communication
 
         public void Start()
         {
-            _data = new BlockingCollection<string>();
-            _cancellationTokenSource = new CancellationTokenSource();
-
             CancellationToken cancellationToken = _cancellationTokenSource.Token;
 
             _isRunning = true;
@@ -68,6 +65,7 @@ namespace Time.NETConnector.Communication
                     Logging.Error(e.Message);
                     _port.DiscardInBuffer();
                     _port.Close();
+                    _isRunning = false;
                     return;
                 }
             }
@@ -77,6 +75,7 @@ namespace Time.NETConnector.Communication
                 _port.DiscardInBuffer();
                 _port.Close();
             }
+            _isRunning = false;
         }
 
         public void Write(string str)

@@ -55,7 +55,7 @@ namespace Time.NETConnector.Api.WS
         {
             return StompMessageBuilder.Instance
                 .SetCommand(StompCommand.SUBSCRIBE)
-                .AddId(_subId)
+                .AddId(_subId + "-" + destination)
                 .AddDestination(destination)
                 .Build();
         }

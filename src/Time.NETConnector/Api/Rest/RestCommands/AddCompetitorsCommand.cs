@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using RestSharp;
+using Time.NETConnector.Api.Exceptions;
+using Time.NETConnector.Api.Rest.RestCommands.Deployment;
 using Time.NETConnector.Dto;
 
 namespace Time.NETConnector.Api.Rest.RestCommands
@@ -33,7 +35,12 @@ namespace Time.NETConnector.Api.Rest.RestCommands
             RestRequest request = new RestRequest(_API_ADD_COMPETITORS, Method.POST);
             request.AddParameter("eventId", _eventId, ParameterType.UrlSegment);
             request.AddJsonBody(_competitors);
-            return api.Execute<List<CompetitorDto>>(request).Data;
+            ResponseDto<List<CompetitorDto>> data = api.Execute<List<CompetitorDto>>(request);
+            if (Response.GetStatus(data.Status) == Response.Status.ERROR)
+            {
+                throw new RestApiException(ResponseCode.UNKNOWN, "Competitors could not be added.");
+            }
+            return data.Data;
         }
     }
 }

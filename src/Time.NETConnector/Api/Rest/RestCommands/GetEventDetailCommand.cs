@@ -32,7 +32,7 @@ namespace Time.NETConnector.Api.Rest.RestCommands
             RestRequest request = new RestRequest(_API_EVENT_DETAIL);
             request.AddParameter("id", _eventId, ParameterType.UrlSegment);
             var result = api.Execute<List<SportEventDetailDto>>(request);
-            return result.Data.FirstOrDefault();
+            return result.Data?.FirstOrDefault();
         }
     }
 }
