@@ -129,5 +129,13 @@ namespace Time.NETConnector.Communication
             Logging.Info("Serial connection cancellation called.");
             _isRunning = false;
         }
+
+        public void Close()
+        {
+            lock (_writeLock)
+            {
+                _port.Close();
+            }
+        }
     }
 }

@@ -44,7 +44,11 @@ namespace TimeNetConnector.Communication
 
                 while (!ct.IsCancellationRequested)
                 {
-                    _connectedClients.Add(InitClientConnection(server, ct));
+                    TcpClient client = InitClientConnection(server, ct);
+                    lock (_connectedClients)
+                    {
+                        _connectedClients.Add(client);
+                    }
                 }
             }
             catch (IOException e)
@@ -61,9 +65,12 @@ namespace TimeNetConnector.Communication
             }
             finally
             {
-                foreach (var client in _connectedClients)
+                lock (_connectedClients)
                 {
-                    client.Close();
+                    foreach (var client in _connectedClients)
+                    {
+                        client.Close();
+                    }
                 }
                 server.Stop();
                 Logging.Info("Tcp server stopped.");
@@ -86,9 +93,15 @@ namespace TimeNetConnector.Communication
 
         public void SendToAllClients(string message)
         {
-            RemoveUnconnectedClients();
+            List<TcpClient> clients;
+            lock (_connectedClients)
+            {
+                RemoveUnconnectedClients();
+                clients = _connectedClients.Where(c => IsConnected(c)).ToList();
+            }
 
-            foreach (var client in _connectedClients.Where(c => IsConnected(c)))
+            Exception failure = null;
+            foreach (var client in clients)
             {
                 try
                 {
@@ -99,8 +112,13 @@ namespace TimeNetConnector.Communication
                 catch (Exception e)
                 {
                     Logging.Error("Error during writing data via tcp. " + e.Message);
-                    throw e;
+                    failure = e;
                 }
+            }
+            // the other clients still get the message; the failure is handed on after them
+            if (failure != null)
+            {
+                throw failure;
             }
         }
 

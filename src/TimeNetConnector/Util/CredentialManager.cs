@@ -90,7 +90,7 @@ namespace TimeNetConnector.Util
             }
         }
 
-        public static void StoreCredentials(Credentials credentials)
+        public static bool StoreCredentials(Credentials credentials)
         {
             byte[] password = Encoding.Unicode.GetBytes(credentials.GetPassword());
             IntPtr blob = Marshal.AllocHGlobal(password.Length);
@@ -106,7 +106,7 @@ namespace TimeNetConnector.Util
                     CredentialBlobSize = password.Length,
                     Persist = _CRED_PERSIST_LOCAL_MACHINE
                 };
-                CredWrite(ref credential, 0);
+                return CredWrite(ref credential, 0);
             }
             finally
             {

@@ -291,7 +291,7 @@ namespace TimeNetConnector.ViewModels
             var eventDetail = obj as SportEventDetailDto;
             var competitorViewModel = new CompetitorViewModel(_restInvoker, eventDetail);
             competitorViewModel.ViewSwitchRequested += HandleViewSwitchRequest;
-            _views.AddOrUpdate(View.COMPETITOR, competitorViewModel, (key, oldValue) => competitorViewModel);
+            _views.AddOrUpdate(View.COMPETITOR, competitorViewModel, (key, oldValue) => { UnregisterEvents(oldValue); oldValue.Close(); return competitorViewModel; });
             ContentViewModel = _views[View.COMPETITOR];
         }
 
@@ -413,6 +413,7 @@ namespace TimeNetConnector.ViewModels
         {
             UpdateUsername("");
             _tpHandler.Close();
+            _eventHandler?.Close();
             StatusViewModel.LogoutVisibility = Visibility.Hidden;
             Close();
             var loginView = new LoginViewModel(LoginCallbackCommand);
@@ -479,9 +480,9 @@ namespace TimeNetConnector.ViewModels
                 if (userDetails != null)
                 {
                     LoadingVisibility = Visibility.Hidden;
-                    if (_saveCredentials)
+                    if (_saveCredentials && !CredentialManager.StoreCredentials(new CredentialManager.Credentials(username, password)))
                     {
-                        CredentialManager.StoreCredentials(new CredentialManager.Credentials(username, password));
+                        Logging.Warn("Could not store the credentials to stay logged in.");
                     }
                     _currentUserId = userDetails.Id;
                     UpdateUsername(username);
@@ -723,7 +724,7 @@ namespace TimeNetConnector.ViewModels
             }
             catch (Exception e)
             {
-                Logging.Error("Could not load event " + _currentEvent + ". " + e.Message);
+                Logging.Error("Could not load event " + eventId + ". " + e.Message);
                 return null;
             }
         }
@@ -827,10 +828,13 @@ namespace TimeNetConnector.ViewModels
         public void CloseAllConnections()
         {
             _eventHandler?.Close();
+            _tpHandler?.Close();
+            _serverTimeHandler?.Close();
             _tcpServer?.Stop();
             _serialComAscii?.Stop();
             Thread.Sleep(100);
             Close();
+            _serialComGAZ?.Close();
         }
 
         public override void Close()

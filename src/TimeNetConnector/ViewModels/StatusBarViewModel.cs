@@ -81,6 +81,11 @@ namespace TimeNetConnector.ViewModels
                 GAZPortVisibility = _selectedGazPort != null && _selectedGazPort.StartsWith("COM")
                     ? Visibility.Visible
                     : Visibility.Collapsed;
+
+                SeparatorVisibility = COMPortVisibility == Visibility.Visible &&
+                                      GAZPortVisibility == Visibility.Visible
+                    ? Visibility.Visible
+                    : Visibility.Collapsed;
             }
         }
 

@@ -84,9 +84,9 @@ namespace TimeNetConnector.ViewModels
 
         private void RemoveInvalidColumnHeadings()
         {
-            for (int i = 1; i < Data.Columns.Count; i++)
+            for (int i = 0; i < Data.Columns.Count; i++)
             {
-                bool match = false;
+                bool match = (string)Data.Rows[0][i] == _LNAME_FNAME || (string)Data.Rows[0][i] == _FNAME_LNAME;
                 foreach (var field in _eventColumns)
                 {
                     if (field.Key.View[_LABEL] == (string)Data.Rows[0][i])
@@ -187,7 +187,7 @@ namespace TimeNetConnector.ViewModels
                 }
 
                 Data = Data.Rows.Cast<DataRow>()
-                      .Where(row => !row.ItemArray.All(field => field is DBNull || string.Compare((field as string).Trim(), string.Empty) == 0))
+                      .Where((row, index) => index == 0 || !row.ItemArray.All(field => field is DBNull || string.Compare((field as string).Trim(), string.Empty) == 0))
                       .CopyToDataTable();
             }
             catch (Exception e)
@@ -288,7 +288,14 @@ namespace TimeNetConnector.ViewModels
                     toRemove.Add(heading);
                 }
             }
-            headings.RemoveAll(h => toRemove.Contains(h));
+            // blanked, not removed: the headings are mapped to the columns by position
+            for (int i = 0; i < headings.Count; i++)
+            {
+                if (toRemove.Contains(headings[i]))
+                {
+                    headings[i] = string.Empty;
+                }
+            }
         }
 
         private void ReturnWithoutSaveCommand(object obj)
@@ -309,6 +316,7 @@ namespace TimeNetConnector.ViewModels
 
                 try
                 {
+                    _competitors.Clear();
                     for (var i = 1; i < Data.Rows.Count; i++)
                     {
                         var comp = new CompetitorDto()
@@ -341,7 +349,7 @@ namespace TimeNetConnector.ViewModels
                                 else
                                 {
                                     comp.UserData.Add(_eventColumns.Where(e => e.Key.View[_LABEL] == _LNAME).FirstOrDefault().Key.Id, names[0]);
-                                    comp.UserData.Add(_eventColumns.Where(e => e.Key.View[_LABEL] == _FNAME).FirstOrDefault().Key.Id, entry.ToString().Substring(names[0].Length).TrimStart());
+                                    comp.UserData.Add(_eventColumns.Where(e => e.Key.View[_LABEL] == _FNAME).FirstOrDefault().Key.Id, entry.ToString().TrimStart().Substring(names[0].Length).TrimStart());
                                 }
                             }
                             else if (column == _FNAME_LNAME)
@@ -354,7 +362,7 @@ namespace TimeNetConnector.ViewModels
                                 else
                                 {
                                     comp.UserData.Add(_eventColumns.Where(e => e.Key.View[_LABEL] == _FNAME).FirstOrDefault().Key.Id, names[0]);
-                                    comp.UserData.Add(_eventColumns.Where(e => e.Key.View[_LABEL] == _LNAME).FirstOrDefault().Key.Id, entry.ToString().Substring(names[0].Length).TrimStart());
+                                    comp.UserData.Add(_eventColumns.Where(e => e.Key.View[_LABEL] == _LNAME).FirstOrDefault().Key.Id, entry.ToString().TrimStart().Substring(names[0].Length).TrimStart());
                                 }
 
                             }
